@@ -1,0 +1,201 @@
+using AutoMiner.Models;
+using AutoMiner.Models.CoinList;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Net.Http;
+using System.Net.Http.Headers;
+
+namespace AutoMiner.Services
+{
+    public static class WebApiService
+    {
+        /// <summary>
+        /// Shared by every request. Accept headers set on DefaultRequestHeaders persist for all
+        /// later calls, and each call blocks on Result.
+        /// </summary>
+        static HttpClient client = new HttpClient();
+
+        static void ShowProduct(InfoCoin product)
+        {
+        }
+
+        /// <summary>
+        /// Returns null on a non-success status and sets no Accept header of its own.
+        /// </summary>
+        static InfoCoin GetInfoCoin(string path)
+        {
+            InfoCoin infoCoin = null;
+            HttpResponseMessage response = client.GetAsync(path).Result;
+            if (response.IsSuccessStatusCode)
+            {
+                infoCoin = response.Content.ReadAsAsync<InfoCoin>().Result;
+            }
+
+            return infoCoin;
+        }
+
+
+        static InfoCoinList GetInfoCoinList(string path)
+        {
+            client.DefaultRequestHeaders.Accept.Clear();
+            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            InfoCoinList infoInfoCoin = null;
+            HttpResponseMessage response = client.GetAsync(path).Result;
+            if (response.IsSuccessStatusCode)
+            {
+                infoInfoCoin = response.Content.ReadAsAsync<InfoCoinList>().Result;
+            }
+            return infoInfoCoin;
+        }
+
+
+        /// <summary>
+        /// Builds one Coin per coin-list entry whose symbol is in AcceptCoins, in dictionary order.
+        /// Each match costs a snapshot request and a price request.
+        /// </summary>
+        public static List<Coin> GetCoins()
+        {
+            InfoCoinList infocoinList = GetCoinList();
+            List<Coin> coins = new List<Coin>();
+
+            // Matched against DataInfoListCoin.Name with case-sensitive string equality.
+            List<string> AcceptCoins = new List<string> { "LTC", "BTC", "ETH", "DGB", "GBX", "XZC", "SIA", "XLM", "TZC" };
+
+           foreach (KeyValuePair<string, DataInfoListCoin> valuePairs in infocoinList.Data)
+            {
+                Coin coin = new Coin() { Id = valuePairs.Value.Id, Name = valuePairs.Value.FullName };
+
+                // Entries with an empty Id are skipped.
+                if (coin.Id != string.Empty)
+                {
+                    foreach(string item in AcceptCoins)
+                    {
+                        if (valuePairs.Value.Name == item)
+                        {
+                            Uri uri = new Uri("https://www.cryptocompare.com/api/data/coinsnapshotfullbyid/?id=" + valuePairs.Value.Id);
+                            InfoCoin infoCoin = GetInfoCoin(uri.AbsoluteUri);
+
+                            decimal dNetHashesPerSecond;
+                            decimal dBlockTime;
+                            decimal dBlockReward;
+
+                            NumberStyles style;
+                            CultureInfo culture;
+                            // No leading sign or exponent is allowed, so "-5" or "1E+9" fails to
+                            // parse. The Coin field then stays 0 and the revenue comes out as 0.
+                            style = NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands;
+                            culture = CultureInfo.InvariantCulture;
+                            if (decimal.TryParse(infoCoin.Data.General.NetHashesPerSecond, style, culture, out dNetHashesPerSecond))
+                            {
+                                // 2,500,000,000 hashes per second is stored as 2500.
+                                dNetHashesPerSecond /= 1000000;
+                                coin.NetworkHash = dNetHashesPerSecond;
+                            }
+                            if(decimal.TryParse(infoCoin.Data.General.BlockTime, style, culture, out dBlockTime))
+                            {
+                                coin.BlockTime = dBlockTime;
+                            }
+                            if (decimal.TryParse(infoCoin.Data.General.BlockReward, style, culture, out dBlockReward))
+                            {
+                                coin.BlockReward = dBlockReward;
+                            }
+                            coin.ExchangeCoin = GetExchangeCoin(valuePairs.Value.Name);
+                            // The dictionary indexer throws KeyNotFoundException if the response
+                            // lacks "EUR" or "USD".
+                            coin.Euro = coin.ExchangeCoin["EUR"];
+                            coin.Usd = coin.ExchangeCoin["USD"];
+
+                            coins.Add(coin);
+                        }
+                    }
+
+                }
+               
+                
+            }
+
+            return coins;
+        }
+
+        /// <summary>
+        /// Returns null on a non-success status or on any exception, which is only written to the
+        /// console.
+        /// </summary>
+        static Dictionary<string, decimal> GetExchangeCoin(string CoinName)
+        {
+            client.DefaultRequestHeaders.Accept.Clear();
+            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            Dictionary<string, decimal> exchangeCoin = null;
+            Uri u = new Uri(@"https://min-api.cryptocompare.com/data/price?fsym=" + CoinName + "&tsyms=BTC,USD,EUR");
+            try
+            {
+                HttpResponseMessage response = client.GetAsync(u).Result;
+                if (response.IsSuccessStatusCode)
+                {
+                    exchangeCoin = response.Content.ReadAsAsync<Dictionary<string, decimal>>().Result;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
+
+            return exchangeCoin;
+        }
+
+        /// <summary>
+        /// Returns an empty InfoCoinList, with Data null, on an exception. Returns null on a
+        /// non-success status.
+        /// </summary>
+        static InfoCoinList GetCoinList()
+        {
+            client.DefaultRequestHeaders.Accept.Clear();
+            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+
+            InfoCoinList root = new InfoCoinList();
+            try
+            {
+                Uri u = new Uri(@"https://min-api.cryptocompare.com/data/all/coinlist");
+                root = GetInfoCoinList(u.AbsoluteUri);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
+
+            return root;
+        }
+
+        /// <summary>
+        /// Fetches one snapshot and the coin list, then blocks until a console line is read.
+        /// </summary>
+        public static void Run()
+        {
+            client.DefaultRequestHeaders.Accept.Clear();
+            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            try
+            {
+                InfoCoinList infoCoinlistroot = new InfoCoinList();
+                InfoCoin infocoin = new InfoCoin();
+                Uri uriInfoCoin = new Uri(@"https://www.cryptocompare.com/api/data/coinsnapshotfullbyid/?id=398705");
+
+                // Get the coin info
+                InfoCoin infoInfoCoin = GetInfoCoin(uriInfoCoin.AbsoluteUri);
+                // Get all Coins
+                var AllCoins = GetCoinList();
+
+
+
+                // Display the coin
+                ShowProduct(infoInfoCoin);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
+
+            Console.ReadLine();
+        }
+    }
+}
