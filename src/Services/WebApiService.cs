@@ -2,6 +2,7 @@ using AutoMiner.Models;
 using AutoMiner.Models.CoinList;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -73,7 +74,7 @@ namespace AutoMiner.Services
                     {
                         if (valuePairs.Value.Name == item)
                         {
-                            Uri uri = new Uri("https://www.cryptocompare.com/api/data/coinsnapshotfullbyid/?id=" + valuePairs.Value.Id);
+                            Uri uri = new Uri((ConfigurationManager.AppSettings["SnapshotHost"] ?? "https://www.cryptocompare.com") + "/api/data/coinsnapshotfullbyid/?id=" + valuePairs.Value.Id);
                             InfoCoin infoCoin = GetInfoCoin(uri.AbsoluteUri);
 
                             decimal dNetHashesPerSecond;
@@ -127,7 +128,7 @@ namespace AutoMiner.Services
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             Dictionary<string, decimal> exchangeCoin = null;
-            Uri u = new Uri(@"https://min-api.cryptocompare.com/data/price?fsym=" + CoinName + "&tsyms=BTC,USD,EUR");
+            Uri u = new Uri((ConfigurationManager.AppSettings["ApiHost"] ?? "https://min-api.cryptocompare.com") + "/data/price?fsym=" + CoinName + "&tsyms=BTC,USD,EUR");
             try
             {
                 HttpResponseMessage response = client.GetAsync(u).Result;
@@ -156,7 +157,7 @@ namespace AutoMiner.Services
             InfoCoinList root = new InfoCoinList();
             try
             {
-                Uri u = new Uri(@"https://min-api.cryptocompare.com/data/all/coinlist");
+                Uri u = new Uri((ConfigurationManager.AppSettings["ApiHost"] ?? "https://min-api.cryptocompare.com") + "/data/all/coinlist");
                 root = GetInfoCoinList(u.AbsoluteUri);
             }
             catch (Exception ex)

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using AutoMiner;
+using AutoMiner.Models;
+using AutoMiner.Services;
+using Xunit;
+
+public class CalculatorTests
+{
+    static readonly object server = RatesServer.Server.Start(5078, Path.Combine(AppContext.BaseDirectory, "rates.json"));
+
+    // Opens Form1 as Program.Main does and lets its Load run.
+    static Form1 Open()
+    {
+        Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+        GC.KeepAlive(server);
+        var form = new Form1();
+        form.Show();
+        Application.DoEvents();
+        return form;
+    }
+
+    static T Get<T>(Form1 form, string name) =>
+        (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+    static void Select(Form1 form, string fullName)
+    {
+        var list = Get<ListBox>(form, "lstboxCoins");
+        list.SelectedIndex = list.Items.Cast<Coin>().ToList().FindIndex(c => c.Name == fullName);
+        Application.DoEvents();
+    }
+
+    [Fact]
+    public void ListsAcceptedCoinsByFullNameWithTheirData()
+    {
+        using (var form = Open())
+        {
+            var list = Get<ListBox>(form, "lstboxCoins");
+            Assert.Equal(new[] { "Bitcoin (BTC)", "Ethereum (ETH)", "Litecoin (LTC)", "DigiByte (DGB)" },
+                list.Items.Cast<object>().Select(list.GetItemText));
+            Coin dgb = list.Items.Cast<Coin>().Last();
+            Assert.Equal(new[] { 1200000m, 15m, 665.5m, 0.0084m, 0.0091m },
+                new[] { dgb.NetworkHash, dgb.BlockTime, dgb.BlockReward, dgb.Euro, dgb.Usd });
+        }
+    }
+
+    [Fact]
+    public void SelectingACoinShowsItsRates()
+    {
+        using (var form = Open())
+        {
+            Select(form, "Litecoin (LTC)");
+            var grid = Get<DataGridView>(form, "dataGridView1");
+            var shown = grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow)
+                .Select(r => r.Cells[0].Value + "=" + r.Cells[1].Value);
+            Assert.Equal(new[] { "BTC=0.0017", "USD=76.1", "EUR=70" }, shown);
+        }
+    }
+
+    [Fact]
+    public void CalculateAddsTheDailyRevenueRow()
+    {
+        using (var form = Open())
+        {
+            Select(form, "Litecoin (LTC)");
+            Get<TextBox>(form, "txtHashrate").Text = "5000000";
+            Get<Button>(form, "btnCalculate").PerformClick();
+            var row = Get<DataGridView>(form, "dgrdRevenue").Rows[0];
+            // 5e6 / (5e14 / 1e6) of 576 blocks * 6.25 LTC a day at 70 EUR.
+            Assert.Equal(new object[] { "Litecoin (LTC)", "2,520.000" }, new[] { row.Cells[0].Value, row.Cells[1].Value });
+        }
+    }
+
+    [Fact]
+    public void EmptyOrNonNumericHashRateAddsNoRow()
+    {
+        using (var form = Open())
+        {
+            Select(form, "Litecoin (LTC)");
+            var rows = Get<DataGridView>(form, "dgrdRevenue").Rows;
+            int before = rows.Count;
+            foreach (string text in new[] { "", "fast" })
+            {
+                Get<TextBox>(form, "txtHashrate").Text = text;
+                Get<Button>(form, "btnCalculate").PerformClick();
+            }
+            Assert.Equal(before, rows.Count);
+        }
+    }
+
+    [Fact]
+    public void RevenueIsZeroWhenADivisorIsZero()
+    {
+        Assert.Equal(0m, RevenueCalculatorService.CalculateRevenueEuro(new Coin { NetworkHash = 1, BlockTime = 0, BlockReward = 1, Euro = 1 }, 1));
+        Assert.Equal(0m, RevenueCalculatorService.CalculateRevenueEuro(new Coin { NetworkHash = 0, BlockTime = 1, BlockReward = 1, Euro = 1 }, 1));
+    }
+}
