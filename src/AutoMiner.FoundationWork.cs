@@ -250,7 +250,7 @@ internal static class FoundationWork
         }
 
         int type = ItemId;
-        if (left > 0) player.package.TakeTailItems(ref type, ref left, ref inc, false);
+        if (left > 0) player.package.TakeTailItems(ref type, ref left, out inc, false);
 
         var stats = GameMain.statistics?.production?.factoryStatPool;
         if (stats != null && factory.index >= 0 && factory.index < stats.Length)

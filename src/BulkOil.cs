@@ -21,7 +21,7 @@ internal static class BulkOil
         {
             PlanetFactory factory = planet?.factory; PlanetPhysics physics = planet?.physics;
             if (!Current()) return BatchResult.Interrupted;
-            bool Blocked(string why)
+            BatchResult Blocked(string why)
             {
                 AutoMinerPlugin.Note($"oil batch blocked: well={veinId}, reason={why}, remote={rules.AllowOutsideRange && NativeReach.Available}");
                 return BatchResult.Blocked;

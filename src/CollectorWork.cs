@@ -295,7 +295,7 @@ namespace AutoMiner
             int consumed = 1;
             int request = item;
             int inc = 0;
-            player.package.TakeTailItems(ref request, ref consumed, ref inc, false);
+            player.package.TakeTailItems(ref request, ref consumed, out inc, false);
             return consumed == 1;
         }
     }
