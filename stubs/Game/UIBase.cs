@@ -7,10 +7,10 @@ using UnityEngine.UI;
 /// <summary>A window or UI part whose life the game drives by hand: create, init, open, close, destroy.</summary>
 public class ManualBehaviour : MonoBehaviour
 {
-    public bool created, inited, active;
+    public bool inited, active;
     public object data;
 
-    public void _Create() { created = true; }
+    public void _Create() { }
     public void _Init(object _data) { data = _data; inited = true; }
     public void _Open()
     {
@@ -29,7 +29,7 @@ public class ManualBehaviour : MonoBehaviour
     public void _Destroy()
     {
         _Close();
-        inited = created = false;
+        inited = false;
         Destroy(gameObject);
     }
     protected virtual void _OnOpen() { }
@@ -81,11 +81,11 @@ public class UIButton : MonoBehaviour, IPointerClickHandler
     public void RefreshTransitionsImmediately()
     {
         if (transitions == null) return;
-        bool enabled = button == null || button.interactable;
+        bool usable = button == null || button.interactable;
         foreach (var t in transitions)
         {
             if (t?.target == null) continue;
-            t.target.color = !enabled ? t.disabledColor
+            t.target.color = !usable ? t.disabledColor
                 : highlighted && t.highlightColorOverride.a > 0 ? t.highlightColorOverride : t.normalColor;
         }
     }

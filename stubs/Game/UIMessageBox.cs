@@ -20,13 +20,11 @@ public sealed class UIMessageBox
 
     public static UIMessageBox Show(string title, string message, string button1, string button2, int type,
         Response response1, Response response2)
-        => Open(title, message, type, new[] { button1, button2 }, new[] { response1, response2 });
-
-    private static UIMessageBox Open(string title, string message, int type, string[] buttons, Response[] responses)
     {
-        var box = new UIMessageBox { title = title, message = message, type = type, buttons = buttons, responses = responses };
+        var box = new UIMessageBox { title = title, message = message, type = type,
+            buttons = new[] { button1, button2 }, responses = new[] { response1, response2 } };
         opened.Add(box);
-        Console.WriteLine($"[dialog] {title}: {message} [{string.Join(" | ", buttons)}]");
+        Console.WriteLine($"[dialog] {title}: {message} [{button1} | {button2}]");
         return box;
     }
 
@@ -48,7 +46,7 @@ public sealed class UIMessageBox
     }
 }
 
-/// <summary>The short notice the game shows over the screen; the stand-in prints it and keeps the latest ones.</summary>
+/// <summary>The short notice the game shows over the screen; the stand-in prints it and keeps every one in order.</summary>
 public static class UIRealtimeTip
 {
     public static readonly List<string> recent = new List<string>();
@@ -57,7 +55,6 @@ public static class UIRealtimeTip
     {
         Console.WriteLine("[tip] " + text);
         recent.Add(text);
-        if (recent.Count > 32) recent.RemoveAt(0);
         return recent.Count;
     }
 }
