@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using GameHost;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -15,23 +14,11 @@ namespace AutoMiner.Tests
 {
     public class PluginLoadTests
     {
-        static string Run(string scenario, string configDir)
-        {
-            var output = new StringWriter();
-            var previous = Console.Out;
-            Console.SetOut(output);
-            try { Host.Run(Path.Combine(AppContext.BaseDirectory, "scenarios", scenario), configDir); }
-            finally { Console.SetOut(previous); }
-            return output.ToString();
-        }
-
-        static string TempDir() => Directory.CreateTempSubdirectory("autominer-").FullName;
-
         [Fact]
         public void LoadsWithDefaultsAndMigratesFormerDefaultsOnce()
         {
-            var fresh = TempDir();
-            var output = Run("load.txt", fresh);
+            var fresh = Scenarios.TempDir();
+            var output = Scenarios.Run("load.txt", fresh);
             Assert.Contains("panel=Q + LeftControl, placement=Q + LeftAlt, extractor rotation=R + LeftAlt, small-miner minimum=4, placement validator=private-original", output);
             // The roll filter is patched in while the plug-in lives (Ctrl+Q zeroes left roll) and gone after OnDestroy.
             Assert.Contains("_rollLeft suppressed", output);
@@ -42,13 +29,13 @@ namespace AutoMiner.Tests
             Assert.Contains("ShortcutSchemaMigrated = true", cfg);
             Assert.Contains("MaxDepositRows = 20", cfg);
 
-            var former = TempDir();
+            var former = Scenarios.TempDir();
             var file = Path.Combine(former, AutoMinerPlugin.Guid + ".cfg");
             File.WriteAllText(file, "[Keys]\nPlace = Q\nRotateExtractor = R\nOpenPanel = S + LeftControl\n");
-            Assert.Contains("panel=Q + LeftControl, placement=Q + LeftAlt, extractor rotation=R + LeftAlt", Run("load.txt", former));
+            Assert.Contains("panel=Q + LeftControl, placement=Q + LeftAlt, extractor rotation=R + LeftAlt", Scenarios.Run("load.txt", former));
             // Once migrated, a bare Q chosen afterwards is kept.
             File.WriteAllText(file, File.ReadAllText(file).Replace("Place = Q + LeftAlt", "Place = Q"));
-            Assert.Contains("placement=Q, extractor rotation=R + LeftAlt", Run("load.txt", former));
+            Assert.Contains("placement=Q, extractor rotation=R + LeftAlt", Scenarios.Run("load.txt", former));
         }
 
         [Fact]
