@@ -120,6 +120,12 @@ namespace GameHost
                     Frame();
                     break;
                 case "print": Print(); break;
+                case "track":
+                    // The player's own location marker: set at LAT LON through the globe map, or all cleared ("track off").
+                    if (args[0] == "off") data.warningSystem.RemoveAllLocationTracking();
+                    else UIRoot.instance.uiGame.globemap.SetLocationTracking(planet.id, Surface(N(args, 0), N(args, 1)), 519);
+                    Frame();
+                    break;
                 default: throw new FormatException("unknown command: " + verb);
             }
         }
@@ -146,6 +152,7 @@ namespace GameHost
             if (opts.ContainsKey("hand")) player.SetHandItems(Proto(opts["hand"]), I(opts, "count", 1));
             if (opts.ContainsKey("sand")) player.SetSandCount(long.Parse(opts["sand"], Inv));
             player.walkSpeed = F(opts, "speed", player.walkSpeed);
+            player.sailing = args.Contains("sailing");
         }
 
         void AddVein(string[] args, Dictionary<string, string> opts)
