@@ -54,9 +54,10 @@ namespace AutoMiner
                 VerifiedSite site = native.Evaluate(new SurveyPose(seep.pos, rotation), seep.id, nearVeins, null,
                     EVeinType.Oil, 0, out EBuildCondition condition, 1, rules.AllowOutsideRange, default(Vector3), AutoMinerPlugin.FoundationEnabled);
                 // Lay foundation here when the site needs ground, then survey again.
-                if (site != null && site.NeedsGround)
+                if (site != null && native.LastNeedsGround)
                 {
                     int brush = FoundationWork.BrushFor(desc);
+                    FoundationWork.Estimate(player, planet, survey, brush, out _, out _);
                     bool laid = FoundationWork.TryLay(player, planet, survey, brush, out string fail);
                     // Example: brush 9 retries with 10; brush 10 or more does not retry.
                     if (!laid && brush < 10)

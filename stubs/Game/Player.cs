@@ -131,14 +131,15 @@ public class Player
         controller.actionBuild.SetFactoryReferences();
     }
 
-    public void SetHandItems(int itemId, int count) { inhandItemId = count > 0 ? itemId : 0; inhandItemCount = count > 0 ? count : 0; }
+    /// <summary>A building picked with none in stock stays in hand with count 0 (it places unfunded prebuilds).</summary>
+    public void SetHandItems(int itemId, int count) { inhandItemId = itemId; inhandItemCount = count > 0 ? count : 0; }
 
     public int UseHandItems(int count, out int inc)
     {
         inc = 0;
         int used = Math.Min(count, inhandItemCount);
+        // The item stays chosen when the hand runs dry, as the build hand does: placing goes on from the package.
         inhandItemCount -= used;
-        if (inhandItemCount == 0) inhandItemId = 0;
         return used;
     }
 
@@ -163,9 +164,10 @@ public class Player
         orders.queue.Clear();
     }
 
-    /// <summary>One frame: the build tools follow the hand and cursor, and the mecha walks its order on the surface.</summary>
+    /// <summary>One frame: the cursor's raycast and the build tools follow the mouse, and the mecha walks its order on the surface.</summary>
     public void GameTick()
     {
+        controller.cmd.raycast?.GameTick();
         controller.actionBuild.GameTick();
         var order = orders.currentOrder;
         if (order == null) return;
