@@ -253,8 +253,8 @@ internal struct PanelIntent
 
         private bool Record(BatchResult outcome)
         {
-            int nodes = targets.Deposits.Count > index ? targets.Deposits[index].Seeds.Count : 0;
-            AutoMinerPlugin.Note(string.Format("planet batch task {0}/{1}: {2}, nodes={3}, holes={4}", index + 1, targets.Deposits.Count, outcome, nodes, targets.Wells.Count));
+            int nodes = large && targets.Deposits.Count > index ? targets.Deposits[index].Seeds.Count : 0;
+            AutoMinerPlugin.Note(string.Format("planet batch task {0}/{1}: {2}, nodes={3}, holes={4}", index + 1, large ? targets.Deposits.Count : targets.Wells.Count, outcome, nodes, targets.Wells.Count));
             // An interruption stops the batch without advancing past or counting the current
             // target.
             if (outcome == BatchResult.Interrupted) { Stop(); return true; }
