@@ -632,7 +632,7 @@ namespace AutoMiner {
                 return player.inhandItemId == item.ID &&
                        player.controller.cmd.stage == 0 &&
                        player.controller.actionBuild.activeTool == click &&
-                       (click != null || UIGame.viewMode == EViewMode.Build) &&
+                       (click != null || UIGame.viewMode == EViewMode.Globe) &&
                        player.controller.actionBuild.blueprintMode == EBlueprintMode.None &&
                        rules.ReplaceExistingMiners ==
                        AutoMinerPlugin.ReplacementEnabled;
@@ -1657,8 +1657,8 @@ namespace AutoMiner {
                 }
             } else {
                 // One call removes the old miners and places all sites. The second predicate is
-                // passed only when there is something to remove, and it requires the replacement
-                // set to be unchanged.
+                // passed only when there is something to remove; it runs after the removal and
+                // requires the deposit to be cleared of old, pending and shared miners.
                 successes =
                     WorldOps.ApplyReplacement(player, factory, roots, removal, approved,
                                               item.ID, rules,
@@ -1666,7 +1666,7 @@ namespace AutoMiner {
                                               roots.Count == 0
                                                   ? null
                                                   : () => SnapshotStillCurrent() &&
-                                                          use.MatchesReplacement(
+                                                          new DepositUse().MatchesReplacement(
                                                               DepositUse.Capture(
                                                                   factory, targets, true)));
             }

@@ -368,8 +368,9 @@ internal static class WorldOps
         // architect mode.
         if (created != possible || possible == sites.Count) return created;
         for (int index = possible; index < sites.Count; index++) {
-            // Returns the number of sites handled so far.
-            if (!Fresh()) return index;
+            // Returns the number of sites handled so far. Old miners removed by the funded stage are
+            // no longer checked.
+            if (!Fresh(possible > 0)) return index;
             var data = sites[index].Data; data.itemRequired = 1;
             int id = SpawnPrebuild(f, data);
             if (id <= 0 || !MatchesPrebuild(f, id, data, true)) return index;
@@ -379,13 +380,14 @@ internal static class WorldOps
             }
         }
         return sites.Count;
-        // Re-validates planet, player, request, roots, removals and every site before each stage.
-        bool Fresh() {
+        // Re-validates planet, player, request, roots and removals not yet removed, and every site
+        // before each stage.
+        bool Fresh(bool removed = false) {
             if (GameMain.localPlanet?.factory != f || player.factory != f ||
                 (stillRequested != null && !stillRequested())) return false;
-            foreach (var query in roots)
+            foreach (var query in removed ? new List<ObjectStamp>() : roots)
                 if (rules.AllowDistantRemoval ? (query.Proto == Oil) != (item == Oil) || !CanRetireIsolated(f, query) : !CanRetireMiner(f, query)) return false;
-            foreach (var query in removals)
+            foreach (var query in removed ? new List<ObjectStamp>() : removals)
                 if (!Still(f, query) || (!rules.AllowDistantRemoval && !InReach(player, query.Position))) return false;
             foreach (var query in sites)
                 if (!SiteFresh(query, item == Oil && roots.Count == 1 ? roots[0].Id : 0)) return false;
