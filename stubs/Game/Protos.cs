@@ -107,6 +107,9 @@ public static class LDB
         }
         items.Add(new ItemProto { ID = 1120, name = "Hydrogen", StackSize = 100 });
         items.Add(new ItemProto { ID = 1121, name = "Deuterium", StackSize = 100 });
+        // Every item and vein of the game has its icon.
+        foreach (var item in items) item.iconSprite = new Sprite { name = item.name, texture = new Texture2D(64, 64), rect = new Rect(0, 0, 64, 64) };
+        foreach (var vein in veins) vein.iconSprite = new Sprite { name = vein.name, texture = new Texture2D(64, 64), rect = new Rect(0, 0, 64, 64) };
         LDB.items = new ProtoSet<ItemProto>(items.ToArray());
         LDB.veins = new ProtoSet<VeinProto>(veins.ToArray());
         LDB.models = new ProtoSet<ModelProto>(models.ToArray());

@@ -382,13 +382,13 @@ namespace GameHost
             VFInput.onGUI = false;
         }
 
-        /// <summary>Drags the slider that follows the label to a value.</summary>
+        /// <summary>Drags the slider that follows the label to a value; a locked slider stays.</summary>
         void Slide(float value, string label)
         {
             var text = Control(label).transform;
             var siblings = text.parent;
             for (int i = text.GetSiblingIndex() + 1; i < siblings.childCount; i++)
-                if (siblings.GetChild(i).GetComponent<Slider>() is Slider slider) { slider.value = value; Frame(); return; }
+                if (siblings.GetChild(i).GetComponent<Slider>() is Slider slider) { if (slider.IsInteractable()) slider.value = value; Frame(); return; }
             throw new InvalidOperationException("no slider after " + label);
         }
 
