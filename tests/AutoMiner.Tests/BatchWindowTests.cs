@@ -9,7 +9,7 @@ namespace AutoMiner.Tests
     public class BatchWindowTests
     {
         /// <summary>The window lines of each print, in order ("" when no window is open).</summary>
-        static string[] Prints(string output) => output.Split("\n== frame").Skip(1)
+        static string[] Prints(string output) => Scenarios.Prints(output)
             .Select(block => string.Join("\n", block.Split('\n').Where(l => l.StartsWith("window ")))).ToArray();
 
         static string Settings(string dir) => File.ReadAllText(Path.Combine(dir, AutoMinerPlugin.Guid + ".cfg"));

@@ -7,13 +7,11 @@ namespace AutoMiner.Tests
     /// <summary>Jobs P9 (dense placement from the batch window) and P10 (deposit navigation).</summary>
     public class DenseAndNavigationTests
     {
-        /// <summary>The printed world of each "print" step, in order.</summary>
-        static string[] Prints(string scenario) => Scenarios.Run(scenario).Split("== frame").Skip(1).ToArray();
 
         [Fact]
         public void DenseButtonPacksMiningMachinesAtTheDepositNearestTheMecha()
         {
-            var prints = Prints("dense-nearest.txt");
+            var prints = Scenarios.Prints(Scenarios.Run("dense-nearest.txt"));
             // Escape left the search running; the button again cancelled it with nothing queued.
             Assert.Contains("tip: Search cancelled. Nothing was changed.", prints[0]);
             Assert.DoesNotContain("prebuild #", prints[0]);
@@ -41,7 +39,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void LocateSetsMarkerAndOrderAndClearsThemAgain()
         {
-            var prints = Prints("navigation-locate.txt");
+            var prints = Scenarios.Prints(Scenarios.Run("navigation-locate.txt"));
             Assert.Contains("marker #1 signal=519 at 8.33,0.6 r=200", prints[0]);
             Assert.Contains("order: move at 8.33,0.6 r=200, 0 queued", prints[0]);
             Assert.Contains("*[Stop navigation]", prints[0]);
@@ -58,7 +56,7 @@ namespace AutoMiner.Tests
         public void LocateRefusesAndFollowsTheGamesOwnMarkerRemoval()
         {
             var output = Scenarios.Run("navigation-refusals.txt");
-            var prints = output.Split("== frame").Skip(1).ToArray();
+            var prints = Scenarios.Prints(output);
             Assert.Contains("[tip] You are already at this deposit.", output);
             // The game cleared the route's marker: the order goes on until Stop navigation aborts it,
             // which leaves the player's own marker set afterwards in place, and that marker refuses a new route.

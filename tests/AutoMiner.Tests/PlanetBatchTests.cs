@@ -8,14 +8,13 @@ namespace AutoMiner.Tests
     public class PlanetBatchTests
     {
         /// <summary>The printed world of each print step, in order.</summary>
-        static string[] Prints(string output) => output.Split("== frame").Skip(1).ToArray();
 
         static int Lines(string text, string pattern) => Regex.Matches(text, pattern, RegexOptions.Multiline).Count;
 
         [Fact]
         public void BatchQueuesSelectedDepositsThenEverySeep()
         {
-            var prints = Prints(Scenarios.Run("p7-batch.txt"));
+            var prints = Scenarios.Prints(Scenarios.Run("p7-batch.txt"));
             // Iron only (copper deselected): the free deposit gets a large miner, the mined one counts as Existing.
             Assert.Contains("Advanced_Mining_Machine at 0.46,-2.26 r=200 yaw=270 funded veins=1,2,3", prints[0]);
             Assert.Equal(1, Lines(prints[0], "^prebuild .*Advanced_Mining_Machine"));
@@ -53,7 +52,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void ReplaceDialogCancelsOrRebuildsAndStopKeepsWhatWasQueued()
         {
-            var prints = Prints(Scenarios.Run("p7-replace.txt"));
+            var prints = Scenarios.Prints(Scenarios.Run("p7-replace.txt"));
             Assert.DoesNotContain("prebuild #", prints[0]);
             Assert.Contains("entity #1 2316", prints[0]);
             Assert.Contains("dismantled #1 2316 Advanced_Mining_Machine", prints[1]);
@@ -65,14 +64,14 @@ namespace AutoMiner.Tests
             Assert.True(line.Success);
             int queued = int.Parse(line.Groups[2].Value);
             Assert.True(queued < 3);
-            Assert.Equal(queued, Lines(Prints(output).Last(), "^prebuild "));
+            Assert.Equal(queued, Lines(Scenarios.Prints(output).Last(), "^prebuild "));
         }
 
         [Fact]
         public void CollectorStatusesAnswerAndOffGridOnesAreRealigned()
         {
             var output = Scenarios.Run("p8-status.txt");
-            var prints = Prints(output);
+            var prints = Scenarios.Prints(output);
             Assert.Contains("tip: The gas giant cannot power a collector.", output);
             Assert.Contains("tip: The planet is too small for 40 collectors on the equator.", output);
             Assert.Contains("This gas giant has 2 collector(s); 1 are off-grid.", output);

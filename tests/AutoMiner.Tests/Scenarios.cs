@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using GameHost;
 
 namespace AutoMiner.Tests
@@ -16,6 +17,9 @@ namespace AutoMiner.Tests
             finally { Console.SetOut(previous); }
             return output.ToString();
         }
+
+        /// <summary>The printed world of each "print" step, in order.</summary>
+        public static string[] Prints(string output) => output.Split("\n== frame").Skip(1).ToArray();
 
         public static string TempDir() => Directory.CreateTempSubdirectory("autominer-").FullName;
     }

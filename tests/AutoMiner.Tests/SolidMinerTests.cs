@@ -9,7 +9,6 @@ namespace AutoMiner.Tests
     /// <summary>Job P2: Mining Machines and Advanced Mining Machines at the cursor.</summary>
     public class SolidMinerTests
     {
-        static string[] Prints(string scenario) => Scenarios.Run(scenario).Split("== frame").Skip(1).ToArray();
         static int Count(string output, string pattern) => Regex.Matches(output, pattern).Count;
 
         [Fact]
@@ -29,7 +28,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void EscapeAndAnotherDepositCancelTheSearchButTheSameDepositKeepsIt()
         {
-            var prints = Prints("miners-cancel.txt");
+            var prints = Scenarios.Prints(Scenarios.Run("miners-cancel.txt"));
             Assert.Contains("tip: Search cancelled. Nothing was changed.", prints[0]);
             Assert.DoesNotContain("prebuild #", prints[0]);
             // The key again on another vein of the same deposit: one search, finished.
