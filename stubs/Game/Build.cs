@@ -4,7 +4,7 @@ using UnityEngine;
 
 public enum EBuildCondition { Ok = 0, TooFar, Collide, NeedGround, NotBuildOnLiquid, NeedResource, OutOfArea }
 public enum EBlueprintMode { None, Copy, Paste }
-public enum EViewMode { Normal, Build, Globe, Starmap, DysonSphere }
+public enum EViewMode { Normal, Build, Globe }
 
 public class BuildPreview
 {

@@ -38,7 +38,7 @@ public class UIRoot : MonoBehaviour
         game.starmap = Window<UIStarmap>("Starmap", game.transform, 1920, 1080);
         game.starmap.cursorFunctionButton3 = Button("cursor-function-3", game.starmap.transform, 40, 40, null, false);
         Painted("icon", game.starmap.cursorFunctionButton3.transform, 32, 32).sprite = Icon("locate");
-        game.dysonEditor = Window<UIDysonEditor>("Dyson Editor", game.transform, 1920, 1080);
+        game.dysonEditor = Window<UIDysonEditor>("Sphere Editor", game.transform, 1920, 1080);
         var orbit = Button("orbit-button", game.dysonEditor.transform, 120, 28, "Text", true);
         Painted("frame", orbit.transform, 120, 28);
         game.dysonEditor.controlPanel.hierarchy.swarmPanel.orbitButtons = new[] { orbit };
