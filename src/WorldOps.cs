@@ -385,10 +385,12 @@ internal static class WorldOps
         bool Fresh(bool removed = false) {
             if (GameMain.localPlanet?.factory != f || player.factory != f ||
                 (stillRequested != null && !stillRequested())) return false;
-            foreach (var query in removed ? new List<ObjectStamp>() : roots)
-                if (rules.AllowDistantRemoval ? (query.Proto == Oil) != (item == Oil) || !CanRetireIsolated(f, query) : !CanRetireMiner(f, query)) return false;
-            foreach (var query in removed ? new List<ObjectStamp>() : removals)
-                if (!Still(f, query) || (!rules.AllowDistantRemoval && !InReach(player, query.Position))) return false;
+            if (!removed) {
+                foreach (var query in roots)
+                    if (rules.AllowDistantRemoval ? (query.Proto == Oil) != (item == Oil) || !CanRetireIsolated(f, query) : !CanRetireMiner(f, query)) return false;
+                foreach (var query in removals)
+                    if (!Still(f, query) || (!rules.AllowDistantRemoval && !InReach(player, query.Position))) return false;
+            }
             foreach (var query in sites)
                 if (!SiteFresh(query, item == Oil && roots.Count == 1 ? roots[0].Id : 0)) return false;
             return true;
