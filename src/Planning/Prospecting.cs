@@ -5,7 +5,7 @@ namespace AutoMiner.Planning
 {
     internal static class Prospecting
     {
-        const float Radius = 200f, LargeOffset = 10f, SmallOffset = 1.2f, SmallReach = 7.75f, SmallRearCos = .73f, NormalizeEpsilon = .00001f;
+        internal const float Radius = 200f, LargeOffset = 10f, SmallOffset = 1.2f, SmallReach = 7.75f, SmallRearCos = .73f, NormalizeEpsilon = .00001f;
         const float CellWidth = 10f;
         const int ResultLimit = 224, DispersedSeeds = 26, DirectionCount = 16;
         const int RefineStarts = 36, ExtraInspections = 128, ExtraSlots = 16;
@@ -595,10 +595,10 @@ namespace AutoMiner.Planning
         /// Forward is kept perpendicular to up, so the rotation needs no axis term. The result is
         /// projected again to correct drift.
         /// </summary>
-        static Vector3 Rotate(Vector3 up, Vector3 forward, float angle) =>
+        internal static Vector3 Rotate(Vector3 up, Vector3 forward, float angle) =>
             TangentOrDefault(up, forward * MathF.Cos(angle) + Vector3.Cross(up, forward) * MathF.Sin(angle));
         static Vector3 Project(Vector3 up, Vector3 direction) => direction - up * Vector3.Dot(up, direction);
-        static Vector3 TangentOrDefault(Vector3 up, Vector3 direction)
+        internal static Vector3 TangentOrDefault(Vector3 up, Vector3 direction)
         {
             if (TryUnit(Project(up, direction), out var tangent)) return tangent;
             // Picks the axis least parallel to up, so the projection cannot vanish.

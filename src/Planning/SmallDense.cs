@@ -11,7 +11,7 @@ namespace AutoMiner.Planning
     /// </summary>
     internal static class SmallDense
     {
-        const float Radius = 200f, SmallOffset = 1.2f, SmallReach = 7.75f, Span = 10f, NearChord = .5f / Radius, NearDot = .97f;
+        const float Span = 10f, NearChord = .5f / Prospecting.Radius, NearDot = .97f;
         const int ResultLimit = 192;
         // How far the cone's apex sits behind the vein it is aimed past, and the skews that let
         // the cone's edge take in a third vein.
@@ -39,11 +39,11 @@ namespace AutoMiner.Planning
                 for (int j = 0; j < targets.Length; j++)
                     if (Vector3.DistanceSquared(focus, targets[j]) <= Span * Span) near.Add(j);
                 // A cone opens away from the pose's forward, so facing the heading aims it back.
-                Try(i, up, -SmallPlacement.Tangent(up, heading), 0f);
+                Try(i, up, -Prospecting.TangentOrDefault(up, heading), 0f);
                 foreach (int j in near)
                 {
                     var toward = targets[j] - focus;
-                    if (j == i || toward.LengthSquared() > SmallReach * SmallReach) continue;
+                    if (j == i || toward.LengthSquared() > Prospecting.SmallReach * Prospecting.SmallReach) continue;
                     var bearing = toward - up * Vector3.Dot(up, toward);
                     if (bearing.LengthSquared() < 1e-6f) continue;
                     foreach (float skew in Skews) Try(i, up, Vector3.Normalize(bearing), skew);
@@ -68,13 +68,13 @@ namespace AutoMiner.Planning
 
             void Try(int index, Vector3 up, Vector3 bearing, float skew)
             {
-                if (skew != 0f) bearing = SmallPlacement.Tangent(up, bearing * MathF.Cos(skew) + Vector3.Cross(up, bearing) * MathF.Sin(skew));
+                if (skew != 0f) bearing = Prospecting.Rotate(up, bearing, skew);
                 foreach (float back in Backs)
                 {
                     // The cone's apex lies SmallOffset behind the pose, so the pose stands that much
                     // further out, facing away from the veins.
-                    var poseUp = Vector3.Normalize(up * Radius - bearing * (back + SmallOffset));
-                    var pose = new SurfacePose(poseUp, SmallPlacement.Tangent(poseUp, -bearing));
+                    var poseUp = Vector3.Normalize(up * Prospecting.Radius - bearing * (back + Prospecting.SmallOffset));
+                    var pose = new SurfacePose(poseUp, Prospecting.TangentOrDefault(poseUp, -bearing));
                     int count = 0;
                     foreach (int j in near) if (Prospecting.Contains(targets[j], pose, false)) count++;
                     if (count >= minimum) found.Add((pose, count, index, found.Count));

@@ -53,21 +53,8 @@ namespace AutoMiner.Planning
                 var right = Vector3.Cross(frame.Up, frame.Forward);
                 up = Vector3.Normalize(frame.Up * radius + (frame.Forward * MathF.Cos(bearing) + right * MathF.Sin(bearing)) * distance);
             }
-            var forward = Tangent(up, frame.Forward);
-            return new SurfacePose(up, yaw == 0f ? forward : Tangent(up, forward * MathF.Cos(yaw) + Vector3.Cross(up, forward) * MathF.Sin(yaw)));
-        }
-
-        /// <summary>
-        /// Unit tangent of direction at up. A direction along up falls back to the axis least
-        /// parallel to it, so the result is never zero.
-        /// </summary>
-        internal static Vector3 Tangent(Vector3 up, Vector3 direction)
-        {
-            var tangent = direction - up * Vector3.Dot(up, direction);
-            if (tangent.LengthSquared() > 1e-10f) return Vector3.Normalize(tangent);
-            var fallback = MathF.Abs(up.X) <= MathF.Abs(up.Y) && MathF.Abs(up.X) <= MathF.Abs(up.Z) ? Vector3.UnitX :
-                MathF.Abs(up.Y) <= MathF.Abs(up.Z) ? Vector3.UnitY : Vector3.UnitZ;
-            return Vector3.Normalize(fallback - up * Vector3.Dot(up, fallback));
+            var forward = Prospecting.TangentOrDefault(up, frame.Forward);
+            return new SurfacePose(up, yaw == 0f ? forward : Prospecting.Rotate(up, forward, yaw));
         }
     }
 }
