@@ -1,4 +1,4 @@
-// Stands in for the Unity engine: assets (fonts, sprites, textures, materials), resources and cameras.
+// Stands in for the Unity engine: assets (fonts, sprites, textures), resources and cameras.
 namespace UnityEngine
 {
     public class Font : Object { }
@@ -18,11 +18,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; set; }
         public Rect rect { get; set; }
-    }
-
-    public class Material : Object
-    {
-        public Color color { get; set; } = Color.white;
     }
 
     public static class Resources
@@ -58,14 +53,6 @@ namespace UnityEngine
             var t = transform;
             var dir = (t.forward + t.right * x + t.up * y).normalized;
             return new Ray(t.position + dir * nearClipPlane, dir);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            var local = Quaternion.Inverse(transform.rotation) * (p - transform.position);
-            if (local.z == 0f) return new Vector3(0f, 0f, 0f);
-            float x = local.x / (local.z * TanHalf * Aspect), y = local.y / (local.z * TanHalf);
-            return new Vector3((x + 1f) * 0.5f * Screen.width, (y + 1f) * 0.5f * Screen.height, local.z);
         }
     }
 }

@@ -197,7 +197,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
-        public static bool anyKey => Held.Count > 0;
         public static bool anyKeyDown => Down.Count > 0;
     }
 
@@ -210,10 +209,7 @@ namespace UnityEngine
             get => frame;
             set { if (value != frame) Object.EndFrame(); frame = value; }
         }
-        public static float time { get; set; }
-        public static float deltaTime { get; set; }
         public static float unscaledTime { get; set; }
-        public static float unscaledDeltaTime { get; set; }
     }
 
     public static class Application

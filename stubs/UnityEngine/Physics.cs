@@ -8,57 +8,48 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
         public float distance;
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
     }
 
     public abstract class Collider : Component
     {
         internal static readonly List<Collider> All = new List<Collider>();
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         internal override void OnAttached() => All.Add(this);
         internal override void OnRemoved() => All.Remove(this);
 
         /// <summary>The distance along a unit ray to the surface, entering from outside, or a negative value.</summary>
-        internal abstract float Cast(Vector3 origin, Vector3 direction, out Vector3 normal);
+        internal abstract float Cast(Vector3 origin, Vector3 direction);
     }
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
 
-        internal override float Cast(Vector3 origin, Vector3 direction, out Vector3 normal)
+        internal override float Cast(Vector3 origin, Vector3 direction)
         {
-            normal = Vector3.zero;
             var s = transform.lossyScale;
             float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-            var c = transform.TransformPoint(center);
+            var c = transform.position;
             var m = origin - c;
             float b = Vector3.Dot(m, direction), q = m.sqrMagnitude - r * r;
             if (q <= 0f) return -1f;
             float disc = b * b - q;
             if (b > 0f || disc < 0f) return -1f;
-            float t = -b - Mathf.Sqrt(disc);
-            normal = (origin + direction * t - c).normalized;
-            return t;
+            return -b - Mathf.Sqrt(disc);
         }
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
-        internal override float Cast(Vector3 origin, Vector3 direction, out Vector3 normal)
+        internal override float Cast(Vector3 origin, Vector3 direction)
         {
-            normal = Vector3.zero;
             // Works in the box's own space, where it is axis-aligned.
-            var o = transform.InverseTransformPoint(origin) - center;
-            var d = transform.InverseTransformPoint(origin + direction) - center - o;
+            var o = transform.InverseTransformPoint(origin);
+            var d = transform.InverseTransformPoint(origin + direction) - o;
             var h = size * 0.5f;
             float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
             int axis = -1;
@@ -76,9 +67,6 @@ namespace UnityEngine
                 if (enter > exit) return -1f;
             }
             if (axis < 0 || enter <= 0f) return -1f;
-            var n = Vector3.zero;
-            n[axis] = d[axis] > 0f ? -1f : 1f;
-            normal = transform.TransformDirection(n).normalized;
             return enter;
         }
     }
@@ -86,7 +74,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public static bool queriesHitTriggers { get; set; } = true;
 
         public static void SyncTransforms() { }
 
@@ -101,17 +88,14 @@ namespace UnityEngine
             hitInfo = default;
             var dir = direction.normalized;
             if (dir == Vector3.zero) return false;
-            bool triggers = queryTriggerInteraction == QueryTriggerInteraction.Collide
-                || queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
             bool found = false;
             foreach (var c in Collider.All)
             {
-                if (!c || !c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0
-                    || c.isTrigger && !triggers) continue;
-                float t = c.Cast(origin, dir, out var normal);
+                if (!c || !c.enabled || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                float t = c.Cast(origin, dir);
                 if (t < 0f || t > maxDistance || found && t >= hitInfo.distance) continue;
                 found = true;
-                hitInfo = new RaycastHit { point = origin + dir * t, normal = normal, distance = t, collider = c };
+                hitInfo = new RaycastHit { point = origin + dir * t, distance = t, collider = c };
             }
             return found;
         }

@@ -18,44 +18,28 @@ namespace UnityEngine.UI
     public class VertexHelper
     {
         readonly List<UIVertex> vertices = new List<UIVertex>();
-        readonly List<int> indices = new List<int>();
 
         public int currentVertCount => vertices.Count;
-        public int currentIndexCount => indices.Count;
-        public void Clear() { vertices.Clear(); indices.Clear(); }
+        public void Clear() => vertices.Clear();
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) =>
             vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
-        public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
+        public void AddTriangle(int idx0, int idx1, int idx2) { }
     }
 
     public class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public virtual void SetLayoutDirty() { }
 
         internal override void OnAttached() { if (!(transform is RectTransform)) gameObject.AddComponent<RectTransform>(); }
 
-        /// <summary>Builds the mesh the graphic draws: a quad over its rect unless a subclass draws otherwise.</summary>
-        protected virtual void OnPopulateMesh(VertexHelper vh)
-        {
-            vh.Clear();
-            var r = rectTransform.rect;
-            vh.AddVert(new Vector3(r.xMin, r.yMin), color, Vector4.zero);
-            vh.AddVert(new Vector3(r.xMin, r.yMax), color, Vector4.zero);
-            vh.AddVert(new Vector3(r.xMax, r.yMax), color, Vector4.zero);
-            vh.AddVert(new Vector3(r.xMax, r.yMin), color, Vector4.zero);
-            vh.AddTriangle(0, 1, 2);
-            vh.AddTriangle(2, 3, 0);
-        }
+        /// <summary>Builds the mesh the graphic draws; the stand-in renders nothing, so nothing calls it.</summary>
+        protected virtual void OnPopulateMesh(VertexHelper vh) { }
     }
 
-    public class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public class MaskableGraphic : Graphic { }
 
     public class RectMask2D : UIBehaviour { }
 
@@ -77,7 +61,6 @@ namespace UnityEngine.UI
         public int resizeTextMaxSize { get; set; } = 40;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
-        public float lineSpacing { get; set; } = 1f;
 
         /// <summary>A plain measure without glyphs: wide (CJK) characters take a full em, others about half.</summary>
         public float preferredWidth
@@ -94,15 +77,11 @@ namespace UnityEngine.UI
                 return widest;
             }
         }
-        public float preferredHeight => (text ?? "").Split('\n').Length * fontSize * lineSpacing * 1.15f;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
         public bool preserveAspect { get; set; }
     }
 
@@ -112,27 +91,13 @@ namespace UnityEngine.UI
         public Mode mode { get; set; }
     }
 
-    public struct ColorBlock
-    {
-        public Color normalColor { get; set; }
-        public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
-    }
-
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public bool interactable { get; set; } = true;
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
-        public ColorBlock colors { get; set; }
-        protected bool IsPressed { get; private set; }
 
         public virtual bool IsInteractable() => interactable;
         public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
@@ -140,14 +105,7 @@ namespace UnityEngine.UI
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
             if (IsInteractable() && navigation.mode != Navigation.Mode.None) Select();
-            IsPressed = true;
         }
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left) IsPressed = false;
-        }
-        public virtual void OnPointerEnter(PointerEventData eventData) { }
-        public virtual void OnPointerExit(PointerEventData eventData) { }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -165,7 +123,6 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public Text textComponent { get; set; }
-        public string text { get; set; } = "";
     }
 
     public class Slider : Selectable
@@ -191,27 +148,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        bool on;
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public Graphic graphic { get; set; }
-        public bool isOn { get => on; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-
-        void Set(bool value, bool notify)
-        {
-            if (on == value) return;
-            on = value;
-            if (notify) onValueChanged.Invoke(value);
-        }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) isOn = !isOn;
-        }
-    }
+    public class Toggle : Selectable { }
 
     public class Scrollbar : Selectable
     {
@@ -220,7 +157,7 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get; set; }
     }
 
-        public class ScrollRect : UIBehaviour
+    public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public RectTransform content { get; set; }
