@@ -245,7 +245,6 @@ public class PlayerAction_Build
     public BuildTool activeTool;
     public BuildTool_None noneTool = new BuildTool_None();
     public BuildTool_Click clickTool = new BuildTool_Click();
-    public BuildTool_Dismantle dismantleTool = new BuildTool_Dismantle();
     public BuildTool_Reform reformTool = new BuildTool_Reform();
     public EBlueprintMode blueprintMode;
     public List<BuildPreview> templatePreviews = new List<BuildPreview>();
@@ -253,13 +252,15 @@ public class PlayerAction_Build
     public PlayerAction_Build(Player player)
     {
         this.player = player;
-        foreach (var tool in new BuildTool[] { noneTool, clickTool, dismantleTool, reformTool }) tool.player = player;
+        foreach (var tool in Tools) tool.player = player;
     }
+
+    BuildTool[] Tools => new BuildTool[] { noneTool, clickTool, reformTool };
 
     public void SetFactoryReferences()
     {
         factory = player.factory;
-        foreach (var tool in new BuildTool[] { noneTool, clickTool, dismantleTool, reformTool }) tool.SetFactoryReferences();
+        foreach (var tool in Tools) tool.SetFactoryReferences();
     }
 
     /// <summary>One frame: in build view the click tool holds a buildable hand item (else the none tool); its ray follows the mouse.</summary>
@@ -271,13 +272,13 @@ public class PlayerAction_Build
         activeTool = UIGame.viewMode != EViewMode.Build ? null : buildable ? clickTool : (BuildTool)noneTool;
         clickTool.handItem = buildable ? item : null;
         clickTool.handPrefabDesc = buildable ? item.prefabDesc : null;
-        foreach (var tool in new BuildTool[] { noneTool, clickTool, dismantleTool, reformTool }) tool.active = tool == activeTool;
+        foreach (var tool in Tools) tool.active = tool == activeTool;
         if (activeTool == null) return;
         if (GameCamera.main != null) activeTool.mouseRay = GameCamera.main.ScreenPointToRay(Input.mousePosition);
         activeTool.UpdateRaycast();
     }
 
-    /// <summary>Removes the entity (or prebuild, negative id) and gives its item back, with what a miner holds.</summary>
+    /// <summary>Removes the entity (or prebuild, negative id) and gives its item back.</summary>
     public bool DoDismantleObject(int objId)
     {
         SetFactoryReferences();
@@ -285,8 +286,7 @@ public class PlayerAction_Build
         if (objId > 0)
         {
             if (objId >= factory.entityCursor || factory.entityPool[objId].id != objId) return false;
-            int minerId = factory.entityPool[objId].minerId, proto = 0;
-            if (minerId > 0) factory.factorySystem.TakeBackItems_Miner(player, minerId);
+            int proto = 0;
             factory.DismantleFinally(player, objId, ref proto);
             if (proto > 0) player.TryAddItemToPackage(proto, 1, 0, true);
             return true;

@@ -35,7 +35,7 @@ public struct PrebuildData
 
 public struct MinerComponent
 {
-    public int id, entityId, veinCount, insertTarget, period, speed, time, productId, productCount;
+    public int id, entityId, veinCount, insertTarget, period, speed, time, productId;
     public EMinerType type;
     public int[] veins;
     public float costFrac;
@@ -100,13 +100,8 @@ public class FactorySystem
         return id;
     }
 
-    /// <summary>Gives what the miner holds back to the player.</summary>
-    public void TakeBackItems_Miner(Player player, int minerId)
-    {
-        ref var m = ref minerPool[minerId];
-        if (m.productId > 0 && m.productCount > 0) player.TryAddItemToPackage(m.productId, m.productCount, 0, true, m.entityId, false);
-        m.productCount = 0;
-    }
+    /// <summary>Gives what the miner holds back to the player; the stand-in's miners never run, so they hold nothing.</summary>
+    public void TakeBackItems_Miner(Player player, int minerId) { }
 }
 
 public class PlanetTransport
@@ -159,12 +154,6 @@ public class ObjectPool<T> where T : class
     public T[] buffer = new T[8];
     public int cursor = 1;
     public T this[int index] => buffer[index];
-    public int Add(T item)
-    {
-        if (cursor >= buffer.Length) Array.Resize(ref buffer, buffer.Length * 2);
-        buffer[cursor] = item;
-        return cursor++;
-    }
 }
 
 public class EnemySystem { public ObjectPool<DFGBaseComponent> bases = new ObjectPool<DFGBaseComponent>(); }
@@ -217,12 +206,12 @@ public class PlanetFactory
         int id = veinCursor++;
         if (id >= veinPool.Length) Array.Resize(ref veinPool, veinPool.Length * 2);
         var proto = LDB.veins.Select((int)type);
-        var shape = new ColliderData { shape = EColliderShape.Sphere, radius = type == EVeinType.Oil ? 1.5f : 1f, q = Quaternion.identity };
+        var shape = new[] { new ColliderData { shape = EColliderShape.Sphere, radius = type == EVeinType.Oil ? 1.5f : 1f, q = Quaternion.identity } };
         veinPool[id] = new VeinData
         {
             id = id, type = type, pos = pos, amount = amount, groupIndex = (short)group, productId = proto?.MiningItem ?? 0,
             modelIndex = (short)(proto?.ModelIndex ?? 0), modelId = GameMain.gpuiManager.AddModel(pos, Quaternion.identity),
-            colliderId = physics.AddColliderData(shape.BindToObject(id, 0, EObjectType.Vein, pos + pos.normalized * 0.4f, Quaternion.identity)),
+            colliderId = AddColliders(shape, id, EObjectType.Vein, pos + pos.normalized * 0.4f, Quaternion.identity),
             hashAddress = hashSystemStatic.AddObjectToBucket(id, pos, EObjectType.Vein),
         };
         return id;

@@ -6,12 +6,8 @@ public static class VFInput
 {
     public struct InputValue
     {
-        public bool pressing, onDown, onUp;
-        public float value;
-        public static InputValue Of(KeyCode key) => new InputValue
-        {
-            pressing = Input.GetKey(key), onDown = Input.GetKeyDown(key), onUp = Input.GetKeyUp(key), value = Input.GetKey(key) ? 1f : 0f
-        };
+        public bool pressing, onUp;
+        public static InputValue Of(KeyCode key) => new InputValue { pressing = Input.GetKey(key), onUp = Input.GetKeyUp(key) };
     }
 
     /// <summary>A user key override; IsNull when none is set.</summary>

@@ -112,7 +112,6 @@ public class PlanetPhysics
     public NearColliderLogic nearColliderLogic;
     public RaycastLogic raycastLogic;
     public GameObject terrain;
-    public bool dirty;
 
     public PlanetPhysics(PlanetData planet)
     {
@@ -169,7 +168,7 @@ public class PlanetPhysics
         }
     }
 
-    public void SetPlanetPhysicsColliderDirty() => dirty = true;
+    public void SetPlanetPhysicsColliderDirty() { }
 
     /// <summary>Brings the engine colliders in line with the shape data.</summary>
     public void RefreshColliders()
@@ -189,7 +188,6 @@ public class PlanetPhysics
                 if (c.colliderPool[local].idType != 0 && !objects.ContainsKey(chunk << 20 | local))
                     objects[chunk << 20 | local] = new ColliderObject(chunk << 20 | local, c.colliderPool[local]);
         }
-        dirty = false;
     }
 }
 
@@ -200,14 +198,13 @@ public class RaycastLogic
     public EntityData castEntity;
     public PrebuildData castPrebuild;
     public VeinData castVein;
-    public bool castGround;
     public Vector3 castGroundPos;
 
     public RaycastLogic(PlanetData planet) { this.planet = planet; }
 
     public void GameTick()
     {
-        castEntity = default; castPrebuild = default; castVein = default; castGround = false;
+        castEntity = default; castPrebuild = default; castVein = default;
         var camera = GameCamera.main;
         var factory = planet.factory;
         if (camera == null || factory == null) return;
@@ -221,10 +218,7 @@ public class RaycastLogic
             else if (c.objType == EObjectType.Vein) castVein = factory.veinPool[c.objId];
         }
         if (Physics.Raycast(ray, out var ground, 800f, 1 << 4 | 1 << PlanetPhysics.TerrainLayer | 1 << 13, QueryTriggerInteraction.Collide))
-        {
-            castGround = true;
             castGroundPos = ground.point;
-        }
     }
 
     public void NotifyObjectRemove(EObjectType type, int id)

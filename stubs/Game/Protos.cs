@@ -41,7 +41,7 @@ public class ModelProto : Proto
 public class PrefabDesc
 {
     public int modelIndex;
-    public bool veinMiner, oilMiner, isVeinCollector, isCollectStation, isStation, isBelt, isInserter;
+    public bool veinMiner, oilMiner, isVeinCollector, isCollectStation, isBelt, isInserter;
     public EMinerType minerType;
     public int minerPeriod, stationCollectSpeed, stationMaxItemCount = 5000;
     public long workEnergyPerTick;
@@ -82,13 +82,13 @@ public static class LDB
         Building(2301, 57, "Mining Machine", new PrefabDesc { veinMiner = true, minerType = EMinerType.Vein, minerPeriod = 120,
             buildColliders = new[] { small }, colliders = new[] { small }, landPoints = Corners(1.2f) });
         var large = Box(2.4f, 2f, 2.4f);
-        Building(2316, 256, "Advanced Mining Machine", new PrefabDesc { veinMiner = true, isVeinCollector = true, isStation = true,
+        Building(2316, 256, "Advanced Mining Machine", new PrefabDesc { veinMiner = true, isVeinCollector = true,
             minerType = EMinerType.Vein, minerPeriod = 60, buildColliders = new[] { large }, colliders = new[] { large }, landPoints = Corners(2.2f) });
         var oil = Box(2.2f, 2f, 2.2f);
         Building(2307, 58, "Oil Extractor", new PrefabDesc { oilMiner = true, minerType = EMinerType.Oil, minerPeriod = 600,
             buildColliders = new[] { oil }, colliders = new[] { oil }, landPoints = Corners(2f) });
         var orbital = Box(4f, 4f, 4f);
-        Building(2105, 117, "Orbital Collector", new PrefabDesc { isCollectStation = true, isStation = true, stationCollectSpeed = 8,
+        Building(2105, 117, "Orbital Collector", new PrefabDesc { isCollectStation = true, stationCollectSpeed = 8,
             workEnergyPerTick = 50000, buildColliders = new[] { orbital }, colliders = new[] { orbital } });
         var belt = Box(0.5f, 0.3f, 0.5f);
         Building(2001, 35, "Conveyor Belt", new PrefabDesc { isBelt = true, buildColliders = new[] { belt }, colliders = new[] { belt } });

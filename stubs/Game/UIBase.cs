@@ -37,10 +37,7 @@ public class ManualBehaviour : MonoBehaviour
 }
 
 /// <summary>Marks a Text whose caption the game translates.</summary>
-public class Localizer : MonoBehaviour
-{
-    public string stringKey;
-}
+public class Localizer : MonoBehaviour { }
 
 /// <summary>A game button: a Selectable plus colour transitions, a highlighted state, a tip and a click event.</summary>
 public class UIButton : MonoBehaviour, IPointerClickHandler

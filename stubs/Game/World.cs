@@ -26,33 +26,28 @@ public class MilkyWayLogic { public bool running; }
 public class GamePrefsData { public bool instantDismantle; }
 public class GameScenarioLogic
 {
-    public int veinReforms;
-    public void NotifyOnVeinReformed(int count) => veinReforms += count;
+    public void NotifyOnVeinReformed(int count) { }
 }
 
 public class GameHistoryData
 {
     public float miningSpeedScale = 1f;
-    public readonly Dictionary<int, int> itemsBuilt = new Dictionary<int, int>();
-    public void MarkItemBuilt(int itemId, int count) => itemsBuilt[itemId] = (itemsBuilt.TryGetValue(itemId, out var n) ? n : 0) + count;
+    public void MarkItemBuilt(int itemId, int count) { }
 }
 
 public class GameStatData { public ProductionStatistics production = new ProductionStatistics(); }
 public class ProductionStatistics { public FactoryProductionStat[] factoryStatPool = { new FactoryProductionStat() }; }
 public class FactoryProductionStat { public int[] consumeRegister = new int[12000]; }
 
-/// <summary>Draws nothing; it keeps the model instances (pose per model id) of the factory on screen.</summary>
+/// <summary>Draws nothing; it only hands out model ids.</summary>
 public class GPUInstancingManager
 {
     public PlanetFactory activeFactory;
-    public readonly Dictionary<int, Pose> instances = new Dictionary<int, Pose>();
     int next;
-    public int AddModel(Vector3 pos, Quaternion rot) { instances[++next] = new Pose(pos, rot); return next; }
-    public void RemoveModel(int modelId) => instances.Remove(modelId);
-    public void AlterModel(int modelIndex, int modelId, int objId, Vector3 pos, bool setBuffer)
-        => instances[modelId] = new Pose(pos, instances.TryGetValue(modelId, out var p) ? p.rotation : Quaternion.identity);
-    public void AlterPrebuildModel(int modelIndex, int modelId, int objId, Vector3 pos, Quaternion rot, bool setBuffer)
-        => instances[modelId] = new Pose(pos, rot);
+    public int AddModel(Vector3 pos, Quaternion rot) => ++next;
+    public void RemoveModel(int modelId) { }
+    public void AlterModel(int modelIndex, int modelId, int objId, Vector3 pos, bool setBuffer) { }
+    public void AlterPrebuildModel(int modelIndex, int modelId, int objId, Vector3 pos, Quaternion rot, bool setBuffer) { }
     public void SyncAllGPUBuffer() { }
 }
 
@@ -62,12 +57,10 @@ public class GameData
     public Player mainPlayer;
     public WarningSystem warningSystem = new WarningSystem();
     public bool guideRunning, disableController;
-    public readonly List<PlanetData> planets = new List<PlanetData>();
 
     /// <summary>Makes a loaded planet with its factory the local one.</summary>
     public void ArrivePlanet(PlanetData planet)
     {
-        if (!planets.Contains(planet)) planets.Add(planet);
         localPlanet = planet;
         GameMain.gpuiManager.activeFactory = planet.factory;
         if (mainPlayer != null) mainPlayer.SetPlanet(planet);
@@ -235,19 +228,18 @@ public class PlanetGrid
     }
 }
 
-/// <summary>Foundation paint per terrain vertex.</summary>
+/// <summary>Foundation per terrain vertex; its colour is not kept.</summary>
 public class PlatformSystem
 {
     public PlanetFactory factory;
-    public byte[] reformData, reformColor;
+    public byte[] reformData;
     public PlatformSystem(PlanetFactory factory) { this.factory = factory; }
     public void EnsureReformData()
     {
-        int n = factory.planet.data?.dataLength ?? 0;
-        if (reformData == null) { reformData = new byte[n]; reformColor = new byte[n]; }
+        if (reformData == null) reformData = new byte[factory.planet.data?.dataLength ?? 0];
     }
     public void SetReformType(int index, int type) { EnsureReformData(); reformData[index] = (byte)type; }
-    public void SetReformColor(int index, int color) { EnsureReformData(); reformColor[index] = (byte)color; }
+    public void SetReformColor(int index, int color) { }
 }
 
 public static class Maths
