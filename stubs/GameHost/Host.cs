@@ -160,7 +160,7 @@ namespace GameHost
             Need();
             var type = (EVeinType)Enum.Parse(typeof(EVeinType), args[0], true);
             var dir = Surface(N(args, 1), N(args, 2), 1f);
-            var pos = args.Contains("buried") ? dir * (planet.realRadius - 50f) : Surface(N(args, 1), N(args, 2));
+            var pos = dir * (args.Contains("buried") ? planet.realRadius - 50f : Ground(dir));
             planet.factory.AddVein(type, pos, I(opts, "amount", type == EVeinType.Oil ? 100000 : 1000), I(opts, "group", 0));
         }
 
@@ -188,13 +188,13 @@ namespace GameHost
         int[] VeinsInRange(Vector3 pos, Quaternion rot, PrefabDesc desc)
         {
             var f = planet.factory;
+            var pose = new Pose(pos, rot);
             var found = new List<int>();
             for (int i = 1; i < f.veinCursor; i++)
             {
                 var v = f.veinPool[i];
-                if (v.id != i) continue;
-                if (desc.oilMiner ? v.type == EVeinType.Oil && (v.pos - pos).magnitude < 3f
-                    : desc.veinMiner && v.type != EVeinType.Oil && MinerComponent.IsTargetVeinInRange(v.pos, new Pose(pos, rot), desc)) found.Add(i);
+                if (v.id == i && (desc.oilMiner ? v.type == EVeinType.Oil : desc.veinMiner && v.type != EVeinType.Oil)
+                    && MinerComponent.IsTargetVeinInRange(v.pos, pose, desc)) found.Add(i);
             }
             return found.ToArray();
         }
@@ -241,20 +241,11 @@ namespace GameHost
             Frame();
         }
 
+        /// <summary>Appends the settings: the config file keeps the last value of a key it reads, and saves them in its own form.</summary>
         void WriteSettings(string file)
         {
-            var lines = File.Exists(file) ? File.ReadAllLines(file).ToList() : new List<string>();
-            foreach (var (section, key, value) in settings)
-            {
-                int head = lines.FindIndex(l => l.Trim() == "[" + section + "]");
-                if (head < 0) { lines.AddRange(new[] { "[" + section + "]", key + " = " + value, "" }); continue; }
-                int end = lines.FindIndex(head + 1, l => l.TrimStart().StartsWith("["));
-                if (end < 0) end = lines.Count;
-                int at = lines.FindIndex(head + 1, end - head - 1, l => l.Contains('=') && l.Split('=')[0].Trim() == key);
-                if (at >= 0) lines[at] = key + " = " + value; else lines.Insert(head + 1, key + " = " + value);
-            }
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllLines(file, lines);
+            File.AppendAllLines(file, settings.SelectMany(s => new[] { "", "[" + s.Section + "]", s.Key + " = " + s.Value }));
         }
 
         /// <summary>One frame in the game's order: input, game logic, camera input, UI update, UI events, then the plug-in's LateUpdate.</summary>
@@ -265,8 +256,7 @@ namespace GameHost
             if (wait > 0) System.Threading.Thread.Sleep(wait);
             clock.Restart();
             Time.frameCount++;
-            Time.deltaTime = Time.unscaledDeltaTime = Step;
-            Time.time += Step; Time.unscaledTime += Step;
+            Time.unscaledTime += Step;
             Input.SetHeld(held.Concat(pulse).Distinct().ToArray());
             pulse.Clear();
             var game = UIRoot.instance.uiGame;

@@ -7,8 +7,6 @@ namespace AutoMiner.Tests
     /// <summary>Jobs P7 (planet-wide batch) and P8 (orbital collectors), started from the batch window.</summary>
     public class PlanetBatchTests
     {
-        /// <summary>The printed world of each print step, in order.</summary>
-
         static int Lines(string text, string pattern) => Regex.Matches(text, pattern, RegexOptions.Multiline).Count;
 
         [Fact]
