@@ -63,9 +63,9 @@ namespace AutoMiner
         {
             // SelectedValue is the Id string only after ValueMember is "Id". Until then it is the
             // Coin object itself.
-            lstboxCoins.DataSource = coins;
             lstboxCoins.DisplayMember = "Name";
             lstboxCoins.ValueMember = "Id";
+            lstboxCoins.DataSource = coins;
         }
     }
 }

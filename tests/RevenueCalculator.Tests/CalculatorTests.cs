@@ -55,11 +55,14 @@ public class CalculatorTests
     {
         using (var form = Open())
         {
-            Select(form, "Litecoin (LTC)");
             var grid = Get<DataGridView>(form, "dataGridView1");
-            var shown = grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow)
-                .Select(r => r.Cells[0].Value + "=" + r.Cells[1].Value);
-            Assert.Equal(new[] { "BTC=0.0017", "USD=76.1", "EUR=70" }, shown);
+            Func<IEnumerable<string>> shown = () => grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow)
+                .Select(r => r.Cells[0].Value + "=" + r.Cells[1].Value).ToList();
+            // The first coin is selected, with its rates, as soon as the window opens.
+            Assert.Equal(0, Get<ListBox>(form, "lstboxCoins").SelectedIndex);
+            Assert.Equal(new[] { "BTC=1", "USD=43250.5", "EUR=39800.25" }, shown());
+            Select(form, "Litecoin (LTC)");
+            Assert.Equal(new[] { "BTC=0.0017", "USD=76.1", "EUR=70" }, shown());
         }
     }
 
@@ -68,12 +71,16 @@ public class CalculatorTests
     {
         using (var form = Open())
         {
+            var rows = Get<DataGridView>(form, "dgrdRevenue").Rows;
+            // Without a click the first coin counts: 4e12 / (4e20 / 1e6) of 144 blocks * 6.25 BTC a day at 39800.25 EUR.
+            Get<TextBox>(form, "txtHashrate").Text = "4000000000000";
+            Get<Button>(form, "btnCalculate").PerformClick();
+            Assert.Equal(new object[] { "Bitcoin (BTC)", "358,202.250" }, new[] { rows[0].Cells[0].Value, rows[0].Cells[1].Value });
             Select(form, "Litecoin (LTC)");
             Get<TextBox>(form, "txtHashrate").Text = "5000000";
             Get<Button>(form, "btnCalculate").PerformClick();
-            var row = Get<DataGridView>(form, "dgrdRevenue").Rows[0];
             // 5e6 / (5e14 / 1e6) of 576 blocks * 6.25 LTC a day at 70 EUR.
-            Assert.Equal(new object[] { "Litecoin (LTC)", "2,520.000" }, new[] { row.Cells[0].Value, row.Cells[1].Value });
+            Assert.Equal(new object[] { "Litecoin (LTC)", "2,520.000" }, new[] { rows[1].Cells[0].Value, rows[1].Cells[1].Value });
         }
     }
 
