@@ -254,7 +254,7 @@ namespace AutoMiner
 
         /// <summary>
         /// A move fails when the player cannot queue at the surface, or anything stands within the
-        /// collider radius at ground. It also fails with an enemy base within 11.75 (136.5625 is
+        /// collider radius at ground. It also fails with an enemy base within 11.75 (138.0625 is
         /// its square), or a build collider of a prebuild within 40 (1600) overlapping the raised
         /// collider.
         /// </summary>
@@ -270,7 +270,7 @@ namespace AutoMiner
                 {
                     DFGBaseComponent b = bases[i];
                     if (b != null && b.id == i && b.enemyId > 0 && b.enemyId < factory.enemyPool.Length &&
-                        (move.Ground - (Vector3)factory.enemyPool[b.enemyId].pos).sqrMagnitude < 136.5625f)
+                        (move.Ground - (Vector3)factory.enemyPool[b.enemyId].pos).sqrMagnitude < 138.0625f)
                         return false;
                 }
             for (int i = 1; i < factory.prebuildCursor && i < factory.prebuildPool.Length; i++)

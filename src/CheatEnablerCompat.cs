@@ -39,9 +39,9 @@ namespace AutoMiner
         private static void Probe()
         {
             int now = Environment.TickCount;
-            // The MinValue check is required because now - long.MinValue wraps to a negative
-            // value, which would always pass the 3000 ms test and block the first probe.
-            if (now - lastProbe < 3000 && lastProbe != long.MinValue)
+            // The difference is taken in 32 bits, so it stays right when the tick count wraps. The
+            // MinValue check lets the first probe through whatever the tick count is.
+            if (unchecked(now - (int)lastProbe) < 3000 && lastProbe != long.MinValue)
                 return;
             lastProbe = now;
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())

@@ -1114,7 +1114,7 @@ namespace AutoMiner {
                     var moved = start.Data.pos + shift;
                     var point = GroundPoint(moved.normalized);
                     for (var turn = -1; turn <= 1; turn++) {
-                        var rotation = start.Data.rot * Quaternion.AngleAxis(turn * 7.5f, center);
+                        var rotation = Quaternion.AngleAxis(turn * 7.5f, center) * start.Data.rot;
                         var pose = new SurveyPose(point, rotation);
                         var result = Validate(pose, removals, default, false);
                         if (result != null && result.OreIds.Length > candidate.OreIds.Length) {
