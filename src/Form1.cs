@@ -25,7 +25,7 @@ namespace AutoMiner
         {
             decimal hasRate;
 
-            if (!string.IsNullOrEmpty(txtHashrate.Text) && decimal.TryParse(txtHashrate.Text, out hasRate))
+            if (!string.IsNullOrEmpty(txtHashrate.Text) && decimal.TryParse(txtHashrate.Text, out hasRate) && lstboxCoins.SelectedValue != null)
             {
 
                 Coin coin = coins.Where(m => m.Id == lstboxCoins.SelectedValue.ToString()).FirstOrDefault();

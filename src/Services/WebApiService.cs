@@ -53,12 +53,15 @@ namespace AutoMiner.Services
 
         /// <summary>
         /// Builds one Coin per coin-list entry whose symbol is in AcceptCoins, in dictionary order.
-        /// Each match costs a snapshot request and a price request.
+        /// Each match costs a snapshot request and a price request; a coin whose snapshot or
+        /// prices cannot be had is left out, and the list is empty when the coin list cannot be had.
         /// </summary>
         public static List<Coin> GetCoins()
         {
             InfoCoinList infocoinList = GetCoinList();
             List<Coin> coins = new List<Coin>();
+            if (infocoinList?.Data == null)
+                return coins;
 
             // Matched against DataInfoListCoin.Name with case-sensitive string equality.
             List<string> AcceptCoins = new List<string> { "LTC", "BTC", "ETH", "DGB", "GBX", "XZC", "SIA", "XLM", "TZC" };
@@ -76,6 +79,8 @@ namespace AutoMiner.Services
                         {
                             Uri uri = new Uri((ConfigurationManager.AppSettings["SnapshotHost"] ?? "https://www.cryptocompare.com") + "/api/data/coinsnapshotfullbyid/?id=" + valuePairs.Value.Id);
                             InfoCoin infoCoin = GetInfoCoin(uri.AbsoluteUri);
+                            if (infoCoin?.Data?.General == null)
+                                continue;
 
                             decimal dNetHashesPerSecond;
                             decimal dBlockTime;
@@ -102,6 +107,8 @@ namespace AutoMiner.Services
                                 coin.BlockReward = dBlockReward;
                             }
                             coin.ExchangeCoin = GetExchangeCoin(valuePairs.Value.Name);
+                            if (coin.ExchangeCoin == null)
+                                continue;
                             // The dictionary indexer throws KeyNotFoundException if the response
                             // lacks "EUR" or "USD".
                             coin.Euro = coin.ExchangeCoin["EUR"];

@@ -51,14 +51,14 @@ namespace RatesServer
             }
             else if (path == "/api/data/coinsnapshotfullbyid")
             {
-                JToken coin = coins.FirstOrDefault(c => (string)c["Id"] == query["id"]);
+                JToken coin = coins.FirstOrDefault(c => (string)c["Id"] == query["id"] && c["General"] != null);
                 answer = coin == null ? Error("There is no coin with the id " + query["id"] + ".") : Success("Coin snapshot");
                 if (coin != null)
                     answer["Data"] = new JObject { ["General"] = coin["General"] };
             }
             else if (path == "/data/price")
             {
-                JToken coin = coins.FirstOrDefault(c => (string)c["Name"] == query["fsym"]);
+                JToken coin = coins.FirstOrDefault(c => (string)c["Name"] == query["fsym"] && c["Prices"] != null);
                 answer = coin == null ? Error("There is no data for the symbol " + query["fsym"] + ".") : new JObject();
                 foreach (string tsym in coin == null ? new string[0] : (query["tsyms"] ?? "").Split(','))
                     if (coin["Prices"][tsym] != null)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -13,7 +14,9 @@ using Xunit;
 
 public class CalculatorTests
 {
-    static readonly object server = RatesServer.Server.Start(5078, Path.Combine(AppContext.BaseDirectory, "rates.json"));
+    static HttpListener server = Serve();
+
+    static HttpListener Serve() => RatesServer.Server.Start(5078, Path.Combine(AppContext.BaseDirectory, "rates.json"));
 
     // Opens Form1 as Program.Main does and lets its Load run.
     static Form1 Open()
@@ -42,12 +45,30 @@ public class CalculatorTests
         using (var form = Open())
         {
             var list = Get<ListBox>(form, "lstboxCoins");
+            // Siacoin has no snapshot and Trezarcoin no price, so both are left out.
             Assert.Equal(new[] { "Bitcoin (BTC)", "Ethereum (ETH)", "Litecoin (LTC)", "DigiByte (DGB)" },
                 list.Items.Cast<object>().Select(list.GetItemText));
             Coin dgb = list.Items.Cast<Coin>().Last();
             Assert.Equal(new[] { 1200000m, 15m, 665.5m, 0.0084m, 0.0091m },
                 new[] { dgb.NetworkHash, dgb.BlockTime, dgb.BlockReward, dgb.Euro, dgb.Usd });
         }
+    }
+
+    [Fact]
+    public void WithoutTheServiceTheWindowOpensWithNoCoinAndCalculateAddsNoRow()
+    {
+        server.Close();
+        try
+        {
+            using (var form = Open())
+            {
+                Assert.Empty(Get<ListBox>(form, "lstboxCoins").Items);
+                Get<TextBox>(form, "txtHashrate").Text = "5000000";
+                Get<Button>(form, "btnCalculate").PerformClick();
+                Assert.Equal(0, Get<DataGridView>(form, "dgrdRevenue").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
+            }
+        }
+        finally { server = Serve(); }
     }
 
     [Fact]
