@@ -39,11 +39,17 @@ namespace RatesServer
 
         static void Serve(HttpListenerContext context, string dataFile)
         {
-            JArray coins = (JArray)JObject.Parse(File.ReadAllText(dataFile))["Coins"];
+            JArray coins = File.Exists(dataFile) ? (JArray)JObject.Parse(File.ReadAllText(dataFile))["Coins"] : null;
             var query = context.Request.QueryString;
             string path = context.Request.Url.AbsolutePath.TrimEnd('/');
             JObject answer;
-            if (path == "/data/all/coinlist")
+            if (coins == null)
+            {
+                // Without its data the service is unavailable.
+                context.Response.StatusCode = 503;
+                answer = Error("The service is unavailable.");
+            }
+            else if (path == "/data/all/coinlist")
             {
                 answer = Success("Coin list");
                 answer["Data"] = new JObject(coins.Select(c => new JProperty((string)c["Name"],

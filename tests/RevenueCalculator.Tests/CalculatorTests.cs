@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -14,9 +13,8 @@ using Xunit;
 
 public class CalculatorTests
 {
-    static HttpListener server = Serve();
-
-    static HttpListener Serve() => RatesServer.Server.Start(5078, Path.Combine(AppContext.BaseDirectory, "rates.json"));
+    static readonly string data = Path.Combine(AppContext.BaseDirectory, "rates.json");
+    static readonly object server = RatesServer.Server.Start(5078, data);
 
     // Opens Form1 as Program.Main does and lets its Load run.
     static Form1 Open()
@@ -55,9 +53,10 @@ public class CalculatorTests
     }
 
     [Fact]
-    public void WithoutTheServiceTheWindowOpensWithNoCoinAndCalculateAddsNoRow()
+    public void WhenTheServiceIsUnavailableTheWindowOpensWithNoCoinAndCalculateAddsNoRow()
     {
-        server.Close();
+        // Without its data file the stand-in answers 503, the coin list request among them.
+        File.Move(data, data + ".away");
         try
         {
             using (var form = Open())
@@ -68,7 +67,7 @@ public class CalculatorTests
                 Assert.Equal(0, Get<DataGridView>(form, "dgrdRevenue").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
             }
         }
-        finally { server = Serve(); }
+        finally { File.Move(data + ".away", data); }
     }
 
     [Fact]
