@@ -23,20 +23,20 @@ namespace AutoMiner
 
         private void btnCalculate_Click(object sender, EventArgs e)
         {
-            decimal hasRate;
+            decimal hashRate;
 
-            if (!string.IsNullOrEmpty(txtHashrate.Text) && decimal.TryParse(txtHashrate.Text, out hasRate) && lstboxCoins.SelectedValue != null)
+            if (!string.IsNullOrEmpty(txtHashrate.Text) && decimal.TryParse(txtHashrate.Text, out hashRate) && lstboxCoins.SelectedValue != null)
             {
 
                 Coin coin = coins.Where(m => m.Id == lstboxCoins.SelectedValue.ToString()).FirstOrDefault();
 
-                decimal Revenue = RevenueCalculatorService.CalculateRevenueEuro(coin, hasRate);
+                decimal revenue = RevenueCalculatorService.CalculateRevenueEuro(coin, hashRate);
 
                 // Uses current-culture grouping, so 1234.5 shows as "1,234.500" and 0.5 as
                 // "00.500".
-                string dd = $"{Revenue:0,0.000}";
+                string revenueText = $"{revenue:0,0.000}";
 
-                dgrdRevenue.Rows.Add(coin.Name, dd);
+                dgrdRevenue.Rows.Add(coin.Name, revenueText);
             }
 
           
