@@ -17,7 +17,7 @@ namespace AutoMiner.Services
         /// </summary>
         static HttpClient client = new HttpClient();
 
-        static void ShowProduct(InfoCoin product)
+        static void ShowCoin(InfoCoin infoCoin)
         {
         }
 
@@ -41,43 +41,43 @@ namespace AutoMiner.Services
         {
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            InfoCoinList infoInfoCoin = null;
+            InfoCoinList infoCoinList = null;
             HttpResponseMessage response = client.GetAsync(path).Result;
             if (response.IsSuccessStatusCode)
             {
-                infoInfoCoin = response.Content.ReadAsAsync<InfoCoinList>().Result;
+                infoCoinList = response.Content.ReadAsAsync<InfoCoinList>().Result;
             }
-            return infoInfoCoin;
+            return infoCoinList;
         }
 
 
         /// <summary>
-        /// Builds one Coin per coin-list entry whose symbol is in AcceptCoins, in dictionary order.
+        /// Builds one Coin per coin-list entry whose symbol is in acceptCoins, in dictionary order.
         /// Each match costs a snapshot request and a price request; a coin whose snapshot or
         /// prices cannot be had is left out, and the list is empty when the coin list cannot be had.
         /// </summary>
         public static List<Coin> GetCoins()
         {
-            InfoCoinList infocoinList = GetCoinList();
+            InfoCoinList infoCoinList = GetCoinList();
             List<Coin> coins = new List<Coin>();
-            if (infocoinList?.Data == null)
+            if (infoCoinList?.Data == null)
                 return coins;
 
             // Matched against DataInfoListCoin.Name with case-sensitive string equality.
-            List<string> AcceptCoins = new List<string> { "LTC", "BTC", "ETH", "DGB", "GBX", "XZC", "SIA", "XLM", "TZC" };
+            List<string> acceptCoins = new List<string> { "LTC", "BTC", "ETH", "DGB", "GBX", "XZC", "SIA", "XLM", "TZC" };
 
-           foreach (KeyValuePair<string, DataInfoListCoin> valuePairs in infocoinList.Data)
+           foreach (KeyValuePair<string, DataInfoListCoin> pair in infoCoinList.Data)
             {
-                Coin coin = new Coin() { Id = valuePairs.Value.Id, Name = valuePairs.Value.FullName };
+                Coin coin = new Coin() { Id = pair.Value.Id, Name = pair.Value.FullName };
 
                 // Entries with an empty Id are skipped.
                 if (coin.Id != string.Empty)
                 {
-                    foreach(string item in AcceptCoins)
+                    foreach(string item in acceptCoins)
                     {
-                        if (valuePairs.Value.Name == item)
+                        if (pair.Value.Name == item)
                         {
-                            Uri uri = new Uri((ConfigurationManager.AppSettings["SnapshotHost"] ?? "https://www.cryptocompare.com") + "/api/data/coinsnapshotfullbyid/?id=" + valuePairs.Value.Id);
+                            Uri uri = new Uri((ConfigurationManager.AppSettings["SnapshotHost"] ?? "https://www.cryptocompare.com") + "/api/data/coinsnapshotfullbyid/?id=" + pair.Value.Id);
                             InfoCoin infoCoin = GetInfoCoin(uri.AbsoluteUri);
                             if (infoCoin?.Data?.General == null)
                                 continue;
@@ -106,7 +106,7 @@ namespace AutoMiner.Services
                             {
                                 coin.BlockReward = dBlockReward;
                             }
-                            coin.ExchangeCoin = GetExchangeCoin(valuePairs.Value.Name);
+                            coin.ExchangeCoin = GetExchangeCoin(pair.Value.Name);
                             if (coin.ExchangeCoin == null)
                                 continue;
                             // The dictionary indexer throws KeyNotFoundException if the response
@@ -130,15 +130,15 @@ namespace AutoMiner.Services
         /// Returns null on a non-success status or on any exception, which is only written to the
         /// console.
         /// </summary>
-        static Dictionary<string, decimal> GetExchangeCoin(string CoinName)
+        static Dictionary<string, decimal> GetExchangeCoin(string coinName)
         {
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             Dictionary<string, decimal> exchangeCoin = null;
-            Uri u = new Uri((ConfigurationManager.AppSettings["ApiHost"] ?? "https://min-api.cryptocompare.com") + "/data/price?fsym=" + CoinName + "&tsyms=BTC,USD,EUR");
+            Uri uri = new Uri((ConfigurationManager.AppSettings["ApiHost"] ?? "https://min-api.cryptocompare.com") + "/data/price?fsym=" + coinName + "&tsyms=BTC,USD,EUR");
             try
             {
-                HttpResponseMessage response = client.GetAsync(u).Result;
+                HttpResponseMessage response = client.GetAsync(uri).Result;
                 if (response.IsSuccessStatusCode)
                 {
                     exchangeCoin = response.Content.ReadAsAsync<Dictionary<string, decimal>>().Result;
@@ -164,8 +164,8 @@ namespace AutoMiner.Services
             InfoCoinList root = new InfoCoinList();
             try
             {
-                Uri u = new Uri((ConfigurationManager.AppSettings["ApiHost"] ?? "https://min-api.cryptocompare.com") + "/data/all/coinlist");
-                root = GetInfoCoinList(u.AbsoluteUri);
+                Uri uri = new Uri((ConfigurationManager.AppSettings["ApiHost"] ?? "https://min-api.cryptocompare.com") + "/data/all/coinlist");
+                root = GetInfoCoinList(uri.AbsoluteUri);
             }
             catch (Exception ex)
             {
@@ -184,19 +184,17 @@ namespace AutoMiner.Services
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             try
             {
-                InfoCoinList infoCoinlistroot = new InfoCoinList();
-                InfoCoin infocoin = new InfoCoin();
                 Uri uriInfoCoin = new Uri(@"https://www.cryptocompare.com/api/data/coinsnapshotfullbyid/?id=398705");
 
                 // Get the coin info
-                InfoCoin infoInfoCoin = GetInfoCoin(uriInfoCoin.AbsoluteUri);
+                InfoCoin infoCoin = GetInfoCoin(uriInfoCoin.AbsoluteUri);
                 // Get all Coins
-                var AllCoins = GetCoinList();
+                GetCoinList();
 
 
 
                 // Display the coin
-                ShowProduct(infoInfoCoin);
+                ShowCoin(infoCoin);
             }
             catch (Exception ex)
             {
