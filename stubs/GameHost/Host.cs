@@ -45,8 +45,8 @@ namespace GameHost
         public static int Main(string[] args)
         {
             if (args.Length == 0) { Console.Error.WriteLine("usage: GameHost SCENARIO [--config DIR]"); return 2; }
-            int flag = Array.IndexOf(args, "--config");
-            try { Run(args[0], flag >= 0 && flag + 1 < args.Length ? args[flag + 1] : null); return 0; }
+            int configAt = Array.IndexOf(args, "--config");
+            try { Run(args[0], configAt >= 0 && configAt + 1 < args.Length ? args[configAt + 1] : null); return 0; }
             catch (FormatException e) { Console.Error.WriteLine(e.Message); return 2; }
         }
 
