@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AutoMiner.Tests
 {
-    /// <summary>Jobs P5 (the batch window) and P6 (its settings window), through the plug-in in GameHost.</summary>
+    /// <summary>The batch window and its settings window, through the plug-in in GameHost.</summary>
     public class BatchWindowTests
     {
         /// <summary>The window lines of each print, in order ("" when no window is open).</summary>
@@ -15,7 +15,7 @@ namespace AutoMiner.Tests
         static string Settings(string dir) => File.ReadAllText(Path.Combine(dir, AutoMinerPlugin.Guid + ".cfg"));
 
         [Fact]
-        public void P5_WindowOpensWithTheCensusOfThePlanet()
+        public void WindowOpensWithTheCensusOfThePlanet()
         {
             var prints = Prints(Scenarios.Run("p5-census.txt"));
             Assert.Contains("*[Advanced Mining Machine] | [Oil Extractor] (off) | [Orbital Collector] (off)", prints[0]);
@@ -25,7 +25,7 @@ namespace AutoMiner.Tests
         }
 
         [Fact]
-        public void P6_ShortcutIsRecordedIntoItsEntryOnRelease()
+        public void ShortcutIsRecordedIntoItsEntryOnRelease()
         {
             var dir = Scenarios.TempDir();
             var prints = Prints(Scenarios.Run("p6-shortcut.txt", dir));

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace AutoMiner.Tests
 {
-    /// <summary>Jobs P9 (dense placement from the batch window) and P10 (deposit navigation).</summary>
+    /// <summary>Dense placement from the batch window, and deposit navigation.</summary>
     public class DenseAndNavigationTests
     {
 

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace AutoMiner.Tests
 {
-    /// <summary>Jobs P3 (an oil extractor at the cursor) and P4 (turning an extractor).</summary>
+    /// <summary>An oil extractor at the cursor, and turning an extractor.</summary>
     public class ExtractorTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace AutoMiner.Tests
 {
-    /// <summary>Jobs P7 (planet-wide batch) and P8 (orbital collectors), started from the batch window.</summary>
+    /// <summary>The planet-wide batch and orbital collectors, started from the batch window.</summary>
     public class PlanetBatchTests
     {
         static int Lines(string text, string pattern) => Regex.Matches(text, pattern, RegexOptions.Multiline).Count;

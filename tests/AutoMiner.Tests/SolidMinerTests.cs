@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AutoMiner.Tests
 {
-    /// <summary>Job P2: Mining Machines and Advanced Mining Machines at the cursor.</summary>
+    /// <summary>Mining Machines and Advanced Mining Machines at the cursor.</summary>
     public class SolidMinerTests
     {
         static int Count(string output, string pattern) => Regex.Matches(output, pattern).Count;
