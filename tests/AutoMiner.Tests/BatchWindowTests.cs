@@ -17,7 +17,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void WindowOpensWithTheCensusOfThePlanet()
         {
-            var prints = Prints(Scenarios.Run("p5-census.txt"));
+            var prints = Prints(Scenarios.Run("batch-census.txt"));
             Assert.Contains("*[Advanced Mining Machine] | [Oil Extractor] (off) | [Orbital Collector] (off)", prints[0]);
             Assert.Contains("Iron Ore (2 deposits) | 4 | 2 | 2 | 60 | ▼ | #01 | Iron Ore | 3 | 2 | 2 | 60 | [Locate Deposit] | #02 | Iron Ore | 1 | 0 | 0 | 0", prints[0]);
             Assert.Contains("Copper Ore (1 deposits) | 1 | 0 | 0 | 0", prints[0]);
@@ -28,7 +28,7 @@ namespace AutoMiner.Tests
         public void ShortcutIsRecordedIntoItsEntryOnRelease()
         {
             var dir = Scenarios.TempDir();
-            var prints = Prints(Scenarios.Run("p6-shortcut.txt", dir));
+            var prints = Prints(Scenarios.Run("settings-shortcut.txt", dir));
             Assert.Contains("Toggle panel | Shift+K", prints[1]);
             Assert.Contains("OpenPanel = K + LeftShift", Settings(dir));
             // The recorded chord now toggles the window.
@@ -38,7 +38,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void PanelIntentAndChords_OpenSettingsEscapePinAndCross()
         {
-            var prints = Prints(Scenarios.Run("p5-intent.txt"));
+            var prints = Prints(Scenarios.Run("batch-keys.txt"));
             Assert.Equal("", prints[0]);                                   // Ctrl+Shift+Q is not Ctrl+Q
             Assert.Contains("AutoMinerWindow", prints[1]);                 // RightControl+Q opens; Escape closed settings only
             Assert.DoesNotContain("AutoMinerSettings", prints[1]);
@@ -52,7 +52,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void DepositListSortsFoldsScrolls_AndMineralFilterSelects()
         {
-            var prints = Prints(Scenarios.Run("p5-list.txt"));
+            var prints = Prints(Scenarios.Run("batch-list.txt"));
             string Order(string print) => string.Join(",", print.Split(" | ").Where(s => s.StartsWith("#")));
             Assert.Contains("*▲", prints[0]);
             Assert.Equal("#02,#03,#01", Order(prints[0]));                 // nodes ascending
@@ -74,7 +74,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void GasGiantListsItsGasesWithTheirFilter()
         {
-            var print = Prints(Scenarios.Run("p5-gas.txt"))[0];
+            var print = Prints(Scenarios.Run("batch-gas.txt"))[0];
             Assert.Contains("[Advanced Mining Machine] (off) | [Oil Extractor] (off) | *[Orbital Collector] | Fill equator", print);
             Assert.Contains("Deuterium | 0.02 | 1 | 0 | 0 / 5,000 | 9.6", print);
             Assert.DoesNotContain("Hydrogen | 0.5", print);
@@ -85,7 +85,7 @@ namespace AutoMiner.Tests
         public void SettingsRefuseClashesCancelResetToggleAndLockDuringBatch()
         {
             var dir = Scenarios.TempDir();
-            var prints = Prints(Scenarios.Run("p6-settings.txt", dir)).Select(p => p.Split('\n').Last()).ToArray();
+            var prints = Prints(Scenarios.Run("settings-rules.txt", dir)).Select(p => p.Split('\n').Last()).ToArray();
             // Escape before the release kept Ctrl+Q; Ctrl+Q for placement is refused and recording goes on.
             Assert.Contains("Toggle panel | Ctrl+Q | Reset | Automatic placement | Press a shortcut…", prints[0]);
             Assert.Contains("already used by another AutoMiner action", prints[0]);

@@ -12,7 +12,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void BatchQueuesSelectedDepositsThenEverySeep()
         {
-            var prints = Scenarios.Prints(Scenarios.Run("p7-batch.txt"));
+            var prints = Scenarios.Prints(Scenarios.Run("batch-planet.txt"));
             // Iron only (copper deselected): the free deposit gets a large miner, the mined one counts as Existing.
             Assert.Contains("Advanced_Mining_Machine at 0.46,-2.26 r=200 yaw=270 funded veins=1,2,3", prints[0]);
             Assert.Equal(1, Lines(prints[0], "^prebuild .*Advanced_Mining_Machine"));
@@ -27,7 +27,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void CollectorsFillTheEquatorToForty()
         {
-            var output = Scenarios.Run("p8-fill.txt");
+            var output = Scenarios.Run("collectors-fill.txt");
             var longitudes = Regex.Matches(output, @"^(entity|prebuild) #\d+ 2105 Orbital_Collector at 0,(-?\d+) r=820\.2 .*?(unfunded)?$", RegexOptions.Multiline);
             Assert.Equal(40, longitudes.Select(m => int.Parse(m.Groups[2].Value)).Where(lon => lon % 9 == 0).Distinct().Count());
             Assert.Equal(4, longitudes.Count(m => m.Groups[3].Success));
@@ -37,7 +37,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void TargetsClusterPerMineralAndAVanishedSelectionIsRefused()
         {
-            var output = Scenarios.Run("p7-clusters.txt");
+            var output = Scenarios.Run("batch-clusters.txt");
             // Titanium alone was selected and its vein is gone: refused, nothing queued then.
             Assert.Contains("tip: Select at least one solid deposit type first.", output);
             // Iron veins 14 apart chain into one deposit even though its ends are 28 apart; copper beside it stays apart.
@@ -50,14 +50,14 @@ namespace AutoMiner.Tests
         [Fact]
         public void ReplaceDialogCancelsOrRebuildsAndStopKeepsWhatWasQueued()
         {
-            var prints = Scenarios.Prints(Scenarios.Run("p7-replace.txt"));
+            var prints = Scenarios.Prints(Scenarios.Run("batch-replace.txt"));
             Assert.DoesNotContain("prebuild #", prints[0]);
             Assert.Contains("entity #1 2316", prints[0]);
             Assert.Contains("dismantled #1 2316 Advanced_Mining_Machine", prints[1]);
             Assert.Contains("funded veins=4,5,6", prints[1]);
             Assert.Contains("funded veins=1,2,3", prints[1]);
 
-            var output = Scenarios.Run("p7-stop.txt");
+            var output = Scenarios.Run("batch-stop.txt");
             var line = Regex.Match(output, @"window .*Stopped (\d)/3 · Queued (\d)");
             Assert.True(line.Success);
             int queued = int.Parse(line.Groups[2].Value);
@@ -68,7 +68,7 @@ namespace AutoMiner.Tests
         [Fact]
         public void CollectorStatusesAnswerAndOffGridOnesAreRealigned()
         {
-            var output = Scenarios.Run("p8-status.txt");
+            var output = Scenarios.Run("collectors-status.txt");
             var prints = Scenarios.Prints(output);
             Assert.Contains("tip: The gas giant cannot power a collector.", output);
             Assert.Contains("tip: The planet is too small for 40 collectors on the equator.", output);
