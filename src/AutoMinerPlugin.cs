@@ -106,10 +106,10 @@ namespace AutoMiner
                 alternateMigrated.Value = true;
             }
             details = Config.Bind("Diagnostics", "SearchLog", false, "记录搜索耗时和原版校验结果。 / Log search timings and native build checks.");
-            smallMinimum = Config.Bind("Placement", "SmallMinerMinimumVeins", 4,
-                new ConfigDescription("自动铺设时每台小矿机至少要绑定的本群矿点数。 / Minimum target nodes required per automatically placed Mining Machine.", new AcceptableValueRange<int>(1, 15)));
-            maxDepositRows = Config.Bind("Panel", "MaxDepositRows", 20,
-                new ConfigDescription("设置批量面板矿簇列表的固定行数容量；不足留空，超出时滚动。 / Fixed row capacity of the deposit list; unused space stays blank and extra rows scroll.", new AcceptableValueRange<int>(4, 32)));
+            smallMinimum = Config.Bind("Placement", "SmallMinerMinimumVeins", PlacementRules.DefaultSmallMinimum,
+                new ConfigDescription("自动铺设时每台小矿机至少要绑定的本群矿点数。 / Minimum target nodes required per automatically placed Mining Machine.", new AcceptableValueRange<int>(PlacementRules.MinSmallMinimum, PlacementRules.MaxSmallMinimum)));
+            maxDepositRows = Config.Bind("Panel", "MaxDepositRows", BatchPanelLayout.DefaultDepositRows,
+                new ConfigDescription("设置批量面板矿簇列表的固定行数容量；不足留空，超出时滚动。 / Fixed row capacity of the deposit list; unused space stays blank and extra rows scroll.", new AcceptableValueRange<int>(BatchPanelLayout.MinDepositRows, BatchPanelLayout.MaxDepositRows)));
             denseSmall = Config.Bind("Placement", "DenseSmallMiners", false,
                 "为单点小矿机搜索更多位置并尝试局部重排；会花更久。 / Search more poses and repack ordinary miners when targeting one deposit; takes longer.");
             restoreBuried = Config.Bind("Placement", "RestoreBuriedVeins", true,
@@ -581,13 +581,13 @@ namespace AutoMiner
                         Notify("气巨能量不足，采集器无法工作。", "The gas giant cannot power a collector.");
                         return;
                     case CollectorWork.Status.TooMany:
-                        Notify($"已有 {plan.Existing} 台轨道采集器，超过 {40} 台，未改动。", $"This gas giant already has {plan.Existing} collectors (more than {40}); nothing changed.");
+                        Notify($"已有 {plan.Existing} 台轨道采集器，超过 {CollectorWork.Target} 台，未改动。", $"This gas giant already has {plan.Existing} collectors (more than {CollectorWork.Target}); nothing changed.");
                         return;
                     case CollectorWork.Status.TooSmall:
-                        Notify($"星球太小，赤道上放不下 {40} 台轨道采集器。", $"The planet is too small for {40} collectors on the equator.");
+                        Notify($"星球太小，赤道上放不下 {CollectorWork.Target} 台轨道采集器。", $"The planet is too small for {CollectorWork.Target} collectors on the equator.");
                         return;
                     case CollectorWork.Status.Done:
-                        Notify($"该气巨已按格点铺满 {40} 台轨道采集器。", $"All {40} orbital collectors are already on the grid.");
+                        Notify($"该气巨已按格点铺满 {CollectorWork.Target} 台轨道采集器。", $"All {CollectorWork.Target} orbital collectors are already on the grid.");
                         return;
                 }
                 // When nothing has to be dismantled, placement runs without a confirmation dialog.
@@ -671,8 +671,8 @@ namespace AutoMiner
         void ShowReplan(Player player, PlanetData planet, CollectorWork.Plan plan)
         {
             UIMessageBox.Show(Local("重新对齐轨道采集器", "Realign orbital collectors"),
-                Local($"该气巨现有 {plan.Existing} 台轨道采集器，其中 {plan.Dismantle.Count} 台不在格点上。\n是否拆掉这些不在格点的采集器，并补铺到 {40} 台？\n拆除的设备会退回背包，库存不足的部分会排白模。",
-                    $"This gas giant has {plan.Existing} collector(s); {plan.Dismantle.Count} are off-grid.\nDismantle the off-grid ones and rebuild to {40}?\nRefunds return to the mech; missing stock becomes unfunded prebuilds."),
+                Local($"该气巨现有 {plan.Existing} 台轨道采集器，其中 {plan.Dismantle.Count} 台不在格点上。\n是否拆掉这些不在格点的采集器，并补铺到 {CollectorWork.Target} 台？\n拆除的设备会退回背包，库存不足的部分会排白模。",
+                    $"This gas giant has {plan.Existing} collector(s); {plan.Dismantle.Count} are off-grid.\nDismantle the off-grid ones and rebuild to {CollectorWork.Target}?\nRefunds return to the mech; missing stock becomes unfunded prebuilds."),
                 Local("返回", "Go back"), Local("确认重铺", "Rebuild"), 1, null, new UIMessageBox.Response(
                     () => confirmedBatch = delegate { ConfirmReplan(player, planet); }));
         }
@@ -704,7 +704,7 @@ namespace AutoMiner
             string stock = prebuilt > 0 ? $" 其中 {prebuilt} 台为白模（待补料）。" : "";
             string stockEn = prebuilt > 0 ? $" {prebuilt} unfunded prebuild(s)." : "";
             // The target is 40 when aligned, otherwise kept plus missing.
-            Notify($"已铺设轨道采集器：新建 {built} 台，拆除 {dismantled} 台，当前 {total}/{(plan.Aligned ? 40 : plan.Kept + plan.Missing.Count)} 台。{stock}",
+            Notify($"已铺设轨道采集器：新建 {built} 台，拆除 {dismantled} 台，当前 {total}/{(plan.Aligned ? CollectorWork.Target : plan.Kept + plan.Missing.Count)} 台。{stock}",
                 $"Orbital collectors: {built} built, {dismantled} dismantled, {total} on the equator.{stockEn}");
         }
         void CancelPlanetBatch()
