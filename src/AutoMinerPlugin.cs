@@ -474,12 +474,12 @@ namespace AutoMiner
             panelReplace = replacePlanet.Value;
             // Rows are shown only when the census was taken on this planet and factory. This
             // prevents a previous planet's rows from showing after a switch.
-            bool censusChanged = planet != null && planet == censusPlanet && planet.factory == censusFactory;
+            bool censusCurrent = planet != null && planet == censusPlanet && planet.factory == censusFactory;
             panel.Refresh(game, planet, pressed,
                 planet != null && !batchScreen.Blocked, planetBatch != null, panelReplace,
                 (planetBatch?.Progress ?? (planet == summaryPlanet ? batchSummary : default)).At(Localization.CurrentLanguageLCID),
                 censusSolid, censusOil, CollectorWork.CanCollect(planet),
-                censusChanged ? depositRows : Array.Empty<DepositRow>(), censusChanged ? collectorCensus : CollectorCensus.Empty,
+                censusCurrent ? depositRows : Array.Empty<DepositRow>(), censusCurrent ? collectorCensus : CollectorCensus.Empty,
                 maxDepositRows.Value, job != null, densePanelPlanet != null);
             return pressed;
         }
