@@ -163,16 +163,16 @@ internal static class WorldOps
             return result;
         }
         // Roots may share belts, so objects already collected are skipped.
-        var queue = new HashSet<int>();
-        var roodIDs = new HashSet<int>();
+        var collected = new HashSet<int>();
+        var rootIds = new HashSet<int>();
         foreach (var root in roots) {
-            roodIDs.Add(root.Id);
+            rootIds.Add(root.Id);
             if (!CanRetireMiner(factory, root) || !InReach(player, root.Position)) return null;
         }
         // Runs after every root id is known, so roots wired to each other are not treated as
         // foreign.
         foreach (var root in roots)
-            if (HasForeignFacility(factory, root.Id, roodIDs)) return null;
+            if (HasForeignFacility(factory, root.Id, rootIds)) return null;
         // The dismantle tool only expands each root into the belts and inserters the game would
         // take with it. It is always freed.
         var tool = new BuildTool_Dismantle();
@@ -192,13 +192,13 @@ internal static class WorldOps
                 if (tool.buildPreviews.Count > 96) return null;
                 foreach (var preview in tool.buildPreviews) {
                     int id = preview.objId;
-                    if (!queue.Add(id)) continue;
+                    if (!collected.Add(id)) continue;
                     if (result.Count >= 96 || !TryObject(factory, id, out var stamp) || !InReach(player, stamp.Position)) return null;
                     var desc = LDB.models.Select(stamp.Model)?.prefabDesc;
                     // Only roots, belts and inserters may be removed together. Anything else
                     // aborts.
-                    if (desc == null || (!roodIDs.Contains(id) && !desc.isBelt && !desc.isInserter)) return null;
-                    if (!roodIDs.Contains(id) && HasForeignFacility(factory, id, roodIDs)) return null;
+                    if (desc == null || (!rootIds.Contains(id) && !desc.isBelt && !desc.isInserter)) return null;
+                    if (!rootIds.Contains(id) && HasForeignFacility(factory, id, rootIds)) return null;
                     result.Add(stamp);
                 }
             }
@@ -446,7 +446,7 @@ internal static class WorldOps
     }
     internal readonly struct DeferredBuild {
         internal readonly int Id; internal readonly PrebuildData Plan; internal readonly bool Free;
-        internal DeferredBuild(int id, PrebuildData plan, bool Free) { Id = id; Plan = plan; this.Free = Free; }
+        internal DeferredBuild(int id, PrebuildData plan, bool free) { Id = id; Plan = plan; this.Free = free; }
     }
     internal static bool ConsumeBuiltAsset(Player player, PlanetFactory f, ObjectStamp old,
                                            bool allowDistantRemoval = false) {
