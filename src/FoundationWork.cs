@@ -127,13 +127,13 @@ internal static class FoundationWork
         const int MaximumCells = 100;
         var vertices = new Vector3[size * size];
         var reformed = new int[size * size];
-        var unused = new Vector3();
-        cells = aux.ReformSnap(center, 0, size, type, color, vertices, reformed, platform, ref unused);
+        var snapped = new Vector3();
+        cells = aux.ReformSnap(center, 0, size, type, color, vertices, reformed, platform, ref snapped);
         if (cells <= 0 || cells > MaximumCells) return false;
 
         int replanted = 0;
         int retained = 0;
-        factory.ComputeFlattenTerrainReform(vertices, unused, 0.990946f * size, cells, ref replanted, ref retained, 3f, 1f);
+        factory.ComputeFlattenTerrainReform(vertices, snapped, 0.990946f * size, cells, ref replanted, ref retained, 3f, 1f);
         // A negative value means a net soil gain.
         sand = replanted - Math.Max(0, retained);
         // Updated only on success, so Shortfall reads the latest site that could be estimated.
@@ -163,13 +163,13 @@ internal static class FoundationWork
         const int MaximumCells = 100;
         var vertices = new Vector3[size * size];
         var reformed = new int[size * size];
-        var unused = new Vector3();
-        cells = aux.ReformSnap(center, 0, size, type, color, vertices, reformed, platform, ref unused);
+        var snapped = new Vector3();
+        cells = aux.ReformSnap(center, 0, size, type, color, vertices, reformed, platform, ref snapped);
         if (cells <= 0 || cells > MaximumCells || Stock(player) < cells) return false;
 
         int replanted = 0;
         int retained = 0;
-        factory.ComputeFlattenTerrainReform(vertices, unused, 0.990946f * size, cells, ref replanted, ref retained, 3f, 1f);
+        factory.ComputeFlattenTerrainReform(vertices, snapped, 0.990946f * size, cells, ref replanted, ref retained, 3f, 1f);
         sand = replanted - Math.Max(0, retained);
         // Unlike Estimate, this leaves LastCells and LastSand unchanged.
         return player.sandCount - sand >= 0L;
@@ -195,21 +195,21 @@ internal static class FoundationWork
         const int MaximumCells = 100;
         var vertices = new Vector3[size * size];
         var reformed = new int[size * size];
-        var unused = new Vector3();
-        int cells = aux.ReformSnap(center, 0, size, type, color, vertices, reformed, platform, ref unused);
+        var snapped = new Vector3();
+        int cells = aux.ReformSnap(center, 0, size, type, color, vertices, reformed, platform, ref snapped);
         if (cells <= 0 || cells > MaximumCells) { failure = "area"; return false; }
 
         if (Stock(player) < cells) { failure = "items"; return false; }
 
         int replanted = 0;
         int retained = 0;
-        factory.ComputeFlattenTerrainReform(vertices, unused, 0.990946f * size, cells, ref replanted, ref retained, 3f, 1f);
+        factory.ComputeFlattenTerrainReform(vertices, snapped, 0.990946f * size, cells, ref replanted, ref retained, 3f, 1f);
         int sand = replanted - Math.Max(0, retained);
         if (sand > player.sandCount) { failure = "sand"; return false; }
 
         // Flattens around the snapped centre returned by ReformSnap. Soil and items are charged
         // only after this call.
-        Flatten(factory, unused, 0.990946f * size, size);
+        Flatten(factory, snapped, 0.990946f * size, size);
         // A negative sand value adds soil to the player's count.
         if (sand != 0) player.SetSandCount(player.sandCount - sand);
         for (int i = 0; i < size * size; i++)
