@@ -122,30 +122,30 @@ internal static class DepositCensus
         for (int slot = 1; slot < minerEnd; slot++)
         {
             ref var miner = ref miners[slot];
-            bool mega = miner.type == global::EMinerType.Oil;
-            int[] native = miner.veins;
+            bool oilMiner = miner.type == global::EMinerType.Oil;
+            int[] minerVeins = miner.veins;
             int entityId = miner.entityId;
             // Skips stale slots, miners that are neither Vein nor Oil, and vein lists whose count
             // overruns the array.
             if (miner.id != slot
-                || (!mega && miner.type != global::EMinerType.Vein)
-                || entityId <= 0 || entityId >= entityEnd || native == null
-                || miner.veinCount <= 0 || miner.veinCount > native.Length)
+                || (!oilMiner && miner.type != global::EMinerType.Vein)
+                || entityId <= 0 || entityId >= entityEnd || minerVeins == null
+                || miner.veinCount <= 0 || miner.veinCount > minerVeins.Length)
                 continue;
             ref var entity = ref entities[entityId];
             // The entity must point back at this miner and carry the proto id that MiningTally
             // counts for its kind.
             if (entity.id != entityId || entity.minerId != slot
-                || (mega ? entity.protoId != 2307
+                || (oilMiner ? entity.protoId != 2307
                          : entity.protoId != 2301 && entity.protoId != 2316)) continue;
             double perBinding = TheoreticalPerBinding(
                 miner.period, miner.speed, miningSpeedScale);
             for (int child = 0; child < miner.veinCount; child++)
             {
-                int id = native[child];
+                int id = minerVeins[child];
                 // Oil veins bind only to Oil miners, and other veins only to Vein miners.
                 if (id <= 0 || id >= veinEnd || !IsLive(in veins[id], id)
-                    || veins[id].type == global::EVeinType.Oil != mega) continue;
+                    || veins[id].type == global::EVeinType.Oil != oilMiner) continue;
                 // Holds, per vein id, the last miner slot bound to it. It is allocated only once a
                 // binding exists. A repeated id in one miner's list counts once. Covered rises
                 // only for a vein's first miner, so Bindings above Covered means some veins are
@@ -160,7 +160,7 @@ internal static class DepositCensus
                 group.Bindings++;
                 // For Oil miners only the first listed vein carries a rate, scaled by its amount.
                 // The other children add bindings but zero rate.
-                double perMinute = mega
+                double perMinute = oilMiner
                     ? child == 0 ? perBinding * vein.amount
                         * VeinData.oilSpeedMultiplier : 0d
                     : perBinding;
