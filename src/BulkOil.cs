@@ -220,31 +220,31 @@ internal static class BulkOil
         int oilPending = 0;
         for (int index = 1; index < factory.prebuildCursor; index++)
         {
-            ref PrebuildData f = ref prebuilds[index];
+            ref PrebuildData prebuild = ref prebuilds[index];
             // A slot whose id differs from its index is free or stale.
-            if (f.id != index || !WorldOps.IsTool(f.protoId)) continue;
-            bool references = References(f.parameters, WorldOps.MineralParameterOffset(f.protoId), f.paramCount, veinId);
+            if (prebuild.id != index || !WorldOps.IsTool(prebuild.protoId)) continue;
+            bool references = References(prebuild.parameters, WorldOps.MineralParameterOffset(prebuild.protoId), prebuild.paramCount, veinId);
             if (!references)
             {
                 // An oil prebuild at the anchor that targets another seep makes the site
                 // ambiguous.
-                if (f.protoId == 2307 && AtOrigin(f.pos, anchor)) return Occupancy.Unsafe;
+                if (prebuild.protoId == 2307 && AtOrigin(prebuild.pos, anchor)) return Occupancy.Unsafe;
                 continue;
             }
             // At most one prebuild may target this seep. It must be a live, single-parameter oil
             // extractor.
-            if (++oilPending > 1 || f.protoId != 2307 || f.isDestroyed || f.ruinId != 0 || f.paramCount != 1)
+            if (++oilPending > 1 || prebuild.protoId != 2307 || prebuild.isDestroyed || prebuild.ruinId != 0 || prebuild.paramCount != 1)
                 return Occupancy.Unsafe;
         }
         // Pending builds take precedence over built extractors.
         if (oilPending > 0) return Occupancy.Pending;
         for (int index = 1; index < system.minerCursor; index++)
         {
-            ref MinerComponent f = ref miners[index];
-            if (f.id != index || !References(f.veins, 0, f.veinCount, veinId)) continue;
+            ref MinerComponent miner = ref miners[index];
+            if (miner.id != index || !References(miner.veins, 0, miner.veinCount, veinId)) continue;
             // A second extractor on this seep, or one whose entity does not match back, makes the
             // site Unsafe.
-            if (old.Id != 0 || f.veinCount != 1 || !WorldOps.TryObject(factory, f.entityId, out WorldOps.ObjectStamp stamp) ||
+            if (old.Id != 0 || miner.veinCount != 1 || !WorldOps.TryObject(factory, miner.entityId, out WorldOps.ObjectStamp stamp) ||
                 stamp.Proto != 2307 || stamp.Miner != index || !WorldOps.TryMiner(factory, stamp, EMinerType.Oil, out _)) return Occupancy.Unsafe;
             old = stamp;
         }
@@ -270,8 +270,8 @@ internal static class BulkOil
         // Any live inserter picking from or inserting into the old extractor blocks retirement.
         for (int index = 1; index < system.inserterCursor; index++)
         {
-            ref InserterComponent f = ref inserters[index];
-            if (f.id == index && (f.pickTarget == old.Id || f.insertTarget == old.Id)) return false;
+            ref InserterComponent inserter = ref inserters[index];
+            if (inserter.id == index && (inserter.pickTarget == old.Id || inserter.insertTarget == old.Id)) return false;
         }
         return true;
     }
