@@ -85,30 +85,30 @@ namespace AutoMiner
             HashSet<int> reserved = result.ReservedNodes();
             // Query buffer passed by ref and reused across candidates; the query may replace it.
             var scratch = new int[16];
-            foreach (VeinData item in buried)
+            foreach (VeinData vein in buried)
             {
-                if (item.type != selected.type || item.groupIndex != selected.groupIndex ||
-                    item.minerCount != 0 || reserved.Contains(item.id) ||
-                    !IsBuried(item.type, planet.realRadius, item.pos.magnitude))
+                if (vein.type != selected.type || vein.groupIndex != selected.groupIndex ||
+                    vein.minerCount != 0 || reserved.Contains(vein.id) ||
+                    !IsBuried(vein.type, planet.realRadius, vein.pos.magnitude))
                     continue;
-                ColliderData col = result.physics.GetColliderData(item.colliderId);
+                ColliderData col = result.physics.GetColliderData(vein.colliderId);
                 // The collider must point back at this vein and carry no chained link, so moving
                 // it cannot drag other shapes along.
-                if (col.idType == 0 || col.objType != EObjectType.Vein || col.objId != item.id ||
-                    col.link != 0 || !CursorSite.HasPoint(col.pos) || !result.OwnsHash(item))
+                if (col.idType == 0 || col.objType != EObjectType.Vein || col.objId != vein.id ||
+                    col.link != 0 || !CursorSite.HasPoint(col.pos) || !result.OwnsHash(vein))
                     continue;
-                Vector3 ground = item.pos.normalized;
+                Vector3 ground = vein.pos.normalized;
                 // A height that is NaN, infinite or more than 40 under the real radius means the
                 // terrain query failed, so the vein is skipped.
-                float surfaceHeight = planet.data.QueryModifiedHeight(item.pos) - 0.13f;
+                float surfaceHeight = planet.data.QueryModifiedHeight(vein.pos) - 0.13f;
                 if (float.IsNaN(surfaceHeight) || float.IsInfinity(surfaceHeight) || surfaceHeight < planet.realRadius - 40)
                     continue;
                 Vector3 surface = ground * surfaceHeight;
                 // The collider keeps its own direction and ends 0.4 above the lifted vein.
-                Move move = new(item, col, ground * planet.realRadius, surface, col.pos.normalized * (surfaceHeight + 0.4f));
+                Move move = new(vein, col, ground * planet.realRadius, surface, col.pos.normalized * (surfaceHeight + 0.4f));
                 // The upper bits of the collider id name its physics block. The id is not
                 // reassigned, so the raised collider must hash to the same block.
-                if (PlanetPhysics.HashPhysBlock(move.NewCollider) != item.colliderId >> 20 ||
+                if (PlanetPhysics.HashPhysBlock(move.NewCollider) != vein.colliderId >> 20 ||
                     !result.Free(move, ref scratch))
                     continue;
                 result.moves.Add(move);
@@ -124,11 +124,11 @@ namespace AutoMiner
         {
             foreach (Move move in moves)
             {
-                VeinData o = move.Old;
-                o.pos = move.Surface;
-                ores.Add(o);
-                if (o.id == selected.id)
-                    selected = o;
+                VeinData lifted = move.Old;
+                lifted.pos = move.Surface;
+                ores.Add(lifted);
+                if (lifted.id == selected.id)
+                    selected = lifted;
             }
         }
 
