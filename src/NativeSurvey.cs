@@ -254,7 +254,7 @@ namespace AutoMiner
                 {
                     LastNeedsGround = true;
                 }
-                else if (!validatorOk || failure != 0 || scratch.coverObjId != 0)
+                else if (!validatorOk || failure != EBuildCondition.Ok || scratch.coverObjId != 0)
                 {
                     LastRejection = scratch.coverObjId != 0 ? Rejection.Occupied : Rejection.NativeCondition;
                     return null;

@@ -621,7 +621,7 @@ namespace AutoMiner.Planning
         {
             float sq = v.LengthSquared();
             // Needs a length above about 1e-5. Infinity is rejected, and NaN fails the comparison.
-            if (sq > 9.9999994e-11f && !float.IsInfinity(sq)) { unit = v / MathF.Sqrt(sq); return true; }
+            if (sq > NormalizeEpsilon * NormalizeEpsilon && !float.IsInfinity(sq)) { unit = v / MathF.Sqrt(sq); return true; }
             unit = Vector3.Zero; return false;
         }
     }
