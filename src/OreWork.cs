@@ -485,8 +485,7 @@ namespace AutoMiner {
                         continue;
                     }
 
-                    var other = vein.pos;
-                    other = other.normalized * 200f - point;
+                    var other = vein.pos.normalized * 200f - point;
                     if (other.sqrMagnitude > 24f * 24f) {
                         continue;
                     }

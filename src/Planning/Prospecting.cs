@@ -266,8 +266,7 @@ namespace AutoMiner.Planning
                     if ((index & 127) == 0) cancellation.ThrowIfCancellationRequested();
                     coverage[index] = Vector3.DistanceSquared(center, ores[targets[index]].At200);
                 }
-                int dispersed = DispersedSeeds;
-                for (int point = 0; point < dispersed; point++)
+                for (int point = 0; point < DispersedSeeds; point++)
                 {
                     // Greedy max-min coverage: seed at the target farthest
                     // from every seed chosen so far.
