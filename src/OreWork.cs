@@ -959,7 +959,7 @@ namespace AutoMiner {
                                                          id => !previousUse.Retained
                                                              .Contains(id)))
                 : Array.ConvertAll(sites, site => site.OreIds);
-            var @required = new int[previousUse.Required.Count];
+            var required = new int[previousUse.Required.Count];
             previousUse.Required.CopyTo(required);
             var retained = new int[previousUse.Retained.Count];
             previousUse.Retained.CopyTo(retained);
@@ -1109,7 +1109,7 @@ namespace AutoMiner {
                     if (x == 0 && z == 0) {
                         continue;
                     }
-                    var shift = forward * (x * 1) + sideways * (z * 1);
+                    var shift = forward * x + sideways * z;
                     var moved = start.Data.pos + shift;
                     var point = GroundPoint(moved.normalized);
                     for (var turn = -1; turn <= 1; turn++) {
