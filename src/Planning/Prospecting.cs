@@ -46,12 +46,12 @@ namespace AutoMiner.Planning
                 if (large)
                 {
                     float r = relative.LengthSquared();
-                    float ac = MathF.Abs(Vector3.Dot(relative, right));
+                    float across = MathF.Abs(Vector3.Dot(relative, right));
                     float forward = MathF.Abs(Vector3.Dot(relative, pose.Forward));
                     // All comparisons are negated so that NaN counts as outside. Margin is the
                     // smallest normalized slack: 0 on the boundary, 1 at Center.
-                    if (!(r <= 100f) || !(ac <= 6.25f) || !(forward <= SmallReach)) return -1f;
-                    return MathF.Min((100f - r) / 100f, MathF.Min((6.25f - ac) / 6.25f, (SmallReach - forward) / SmallReach));
+                    if (!(r <= 100f) || !(across <= 6.25f) || !(forward <= SmallReach)) return -1f;
+                    return MathF.Min((100f - r) / 100f, MathF.Min((6.25f - across) / 6.25f, (SmallReach - forward) / SmallReach));
                 }
                 float vertical = Vector3.Dot(relative, pose.Up);
                 if (!(MathF.Abs(vertical) <= 2f)) return -1f;
@@ -206,7 +206,7 @@ namespace AutoMiner.Planning
                         cancellation.ThrowIfCancellationRequested();
                         if (!TryUnit(axisOne * Radius + axisTwo * a + axisThree * b, out var up)) continue;
                         var seedHeading = TangentOrDefault(up, heading);
-                        for (int id = 0; id < 8; id++) Probe(new SurfacePose(up, Rotate(up, seedHeading, id * (MathF.PI * .25f))));
+                        for (int n = 0; n < 8; n++) Probe(new SurfacePose(up, Rotate(up, seedHeading, n * (MathF.PI * .25f))));
                     }
             }
 
