@@ -223,12 +223,12 @@ namespace AutoMiner {
                                                          out List<VeinData> buried) {
             ores = new List<VeinData>();
             buried = allowRestore ? new List<VeinData>() : null;
-            var reader = planet.factory;
+            var factory = planet.factory;
             var surface = position.normalized * planet.realRadius;
             var distance = float.PositiveInfinity;
             var selected = new VeinData();
-            for (var i = 1; i < reader.veinCursor && i < reader.veinPool.Length; i++) {
-                if (!WorldOps.TryVein(reader, i, out var vein) || vein.type == EVeinType.Oil ||
+            for (var i = 1; i < factory.veinCursor && i < factory.veinPool.Length; i++) {
+                if (!WorldOps.TryVein(factory, i, out var vein) || vein.type == EVeinType.Oil ||
                     vein.groupIndex <= 0) {
                     continue;
                 }
@@ -1138,8 +1138,8 @@ namespace AutoMiner {
 
         private void NoPlacement() {
             var rejected = new List<string>();
-            foreach (var item in rejections) {
-                rejected.Add($"{item.Key}:{item.Value}");
+            foreach (var entry in rejections) {
+                rejected.Add($"{entry.Key}:{entry.Value}");
             }
 
             var reason = $"no site: planet={planet.id}, group={group}/{type}, " +
