@@ -223,12 +223,12 @@ namespace AutoMiner {
                                                          out List<VeinData> buried) {
             ores = new List<VeinData>();
             buried = allowRestore ? new List<VeinData>() : null;
-            var reader = planet.factory;
+            var factory = planet.factory;
             var surface = position.normalized * planet.realRadius;
             var distance = float.PositiveInfinity;
             var selected = new VeinData();
-            for (var i = 1; i < reader.veinCursor && i < reader.veinPool.Length; i++) {
-                if (!WorldOps.TryVein(reader, i, out var vein) || vein.type == EVeinType.Oil ||
+            for (var i = 1; i < factory.veinCursor && i < factory.veinPool.Length; i++) {
+                if (!WorldOps.TryVein(factory, i, out var vein) || vein.type == EVeinType.Oil ||
                     vein.groupIndex <= 0) {
                     continue;
                 }
@@ -485,8 +485,7 @@ namespace AutoMiner {
                         continue;
                     }
 
-                    var other = vein.pos;
-                    other = other.normalized * 200f - point;
+                    var other = vein.pos.normalized * 200f - point;
                     if (other.sqrMagnitude > 24f * 24f) {
                         continue;
                     }
@@ -960,7 +959,7 @@ namespace AutoMiner {
                                                          id => !previousUse.Retained
                                                              .Contains(id)))
                 : Array.ConvertAll(sites, site => site.OreIds);
-            var @required = new int[previousUse.Required.Count];
+            var required = new int[previousUse.Required.Count];
             previousUse.Required.CopyTo(required);
             var retained = new int[previousUse.Retained.Count];
             previousUse.Retained.CopyTo(retained);
@@ -1110,7 +1109,7 @@ namespace AutoMiner {
                     if (x == 0 && z == 0) {
                         continue;
                     }
-                    var shift = forward * (x * 1) + sideways * (z * 1);
+                    var shift = forward * x + sideways * z;
                     var moved = start.Data.pos + shift;
                     var point = GroundPoint(moved.normalized);
                     for (var turn = -1; turn <= 1; turn++) {
@@ -1139,8 +1138,8 @@ namespace AutoMiner {
 
         private void NoPlacement() {
             var rejected = new List<string>();
-            foreach (var item in rejections) {
-                rejected.Add($"{item.Key}:{item.Value}");
+            foreach (var entry in rejections) {
+                rejected.Add($"{entry.Key}:{entry.Value}");
             }
 
             var reason = $"no site: planet={planet.id}, group={group}/{type}, " +

@@ -46,12 +46,12 @@ namespace AutoMiner.Planning
                 if (large)
                 {
                     float r = relative.LengthSquared();
-                    float ac = MathF.Abs(Vector3.Dot(relative, right));
+                    float across = MathF.Abs(Vector3.Dot(relative, right));
                     float forward = MathF.Abs(Vector3.Dot(relative, pose.Forward));
                     // All comparisons are negated so that NaN counts as outside. Margin is the
                     // smallest normalized slack: 0 on the boundary, 1 at Center.
-                    if (!(r <= 100f) || !(ac <= 6.25f) || !(forward <= SmallReach)) return -1f;
-                    return MathF.Min((100f - r) / 100f, MathF.Min((6.25f - ac) / 6.25f, (SmallReach - forward) / SmallReach));
+                    if (!(r <= 100f) || !(across <= 6.25f) || !(forward <= SmallReach)) return -1f;
+                    return MathF.Min((100f - r) / 100f, MathF.Min((6.25f - across) / 6.25f, (SmallReach - forward) / SmallReach));
                 }
                 float vertical = Vector3.Dot(relative, pose.Up);
                 if (!(MathF.Abs(vertical) <= 2f)) return -1f;
@@ -206,7 +206,7 @@ namespace AutoMiner.Planning
                         cancellation.ThrowIfCancellationRequested();
                         if (!TryUnit(axisOne * Radius + axisTwo * a + axisThree * b, out var up)) continue;
                         var seedHeading = TangentOrDefault(up, heading);
-                        for (int id = 0; id < 8; id++) Probe(new SurfacePose(up, Rotate(up, seedHeading, id * (MathF.PI * .25f))));
+                        for (int n = 0; n < 8; n++) Probe(new SurfacePose(up, Rotate(up, seedHeading, n * (MathF.PI * .25f))));
                     }
             }
 
@@ -266,8 +266,7 @@ namespace AutoMiner.Planning
                     if ((index & 127) == 0) cancellation.ThrowIfCancellationRequested();
                     coverage[index] = Vector3.DistanceSquared(center, ores[targets[index]].At200);
                 }
-                int dispersed = DispersedSeeds;
-                for (int point = 0; point < dispersed; point++)
+                for (int point = 0; point < DispersedSeeds; point++)
                 {
                     // Greedy max-min coverage: seed at the target farthest
                     // from every seed chosen so far.
@@ -621,7 +620,7 @@ namespace AutoMiner.Planning
         {
             float sq = v.LengthSquared();
             // Needs a length above about 1e-5. Infinity is rejected, and NaN fails the comparison.
-            if (sq > 9.9999994e-11f && !float.IsInfinity(sq)) { unit = v / MathF.Sqrt(sq); return true; }
+            if (sq > NormalizeEpsilon * NormalizeEpsilon && !float.IsInfinity(sq)) { unit = v / MathF.Sqrt(sq); return true; }
             unit = Vector3.Zero; return false;
         }
     }
