@@ -206,7 +206,7 @@ namespace AutoMiner.Planning
                         cancellation.ThrowIfCancellationRequested();
                         if (!TryUnit(axisOne * Radius + axisTwo * a + axisThree * b, out var up)) continue;
                         var seedHeading = TangentOrDefault(up, heading);
-                        for (int n = 0; n < 8; n++) Probe(new SurfacePose(up, Rotate(up, seedHeading, n * (MathF.PI * .25f))));
+                        for (int turn = 0; turn < 8; turn++) Probe(new SurfacePose(up, Rotate(up, seedHeading, turn * (MathF.PI * .25f))));
                     }
             }
 
