@@ -395,7 +395,7 @@ internal sealed partial class NativePanel : IDisposable {
             foreach (var resource in resources) {
                 int id = resource.ItemId;
                 var item = LDB.items.Select(id);
-                string label = ((Proto)item)?.name ?? id.ToString();
+                string label = item?.name ?? id.ToString();
                 float x = grid.IconX(gasChoices.Count), y = grid.IconY(gasChoices.Count);
                 Image image = null;
                 var button = item?.iconSprite != null
@@ -479,7 +479,7 @@ internal sealed partial class NativePanel : IDisposable {
                 var item = LDB.items.Select(resource.ItemId);
                 tile.Icon.sprite = item?.iconSprite;
                 tile.Icon.enabled = tile.Icon.sprite != null;
-                Fit(tile.Name, ((Proto)item)?.name ?? resource.ItemId.ToString());
+                Fit(tile.Name, item?.name ?? resource.ItemId.ToString());
                 // Up to four decimals: 9.31834 shows as 9.3183.
                 Fit(tile.BaseRate, resource.BasePerSecond.ToString("0.####"));
                 Fit(tile.Collectors, resource.Collectors.ToString("N0"));

@@ -290,7 +290,7 @@ internal struct PanelIntent
         protected override void OnPopulateMesh(VertexHelper mesh)
         {
             mesh.Clear();
-            Rect rect = ((RectTransform)rectTransform).rect;
+            Rect rect = rectTransform.rect;
             Vector2 center = rect.center;
             float size = Mathf.Min(rect.width, rect.height);
             // Three overlapping quads form the head and shaft; a triangle

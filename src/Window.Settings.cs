@@ -80,7 +80,7 @@ internal sealed partial class NativePanel {
             KeyboardShortcut baseline, float top) {
             var template = UIRoot.instance?.optionWindow?.entryPrefab;
             if (template is null) throw new InvalidOperationException("Missing native shortcut prefab.");
-            var source = UnityEngine.Object.Instantiate(template, (Transform)keys, false);
+            var source = UnityEngine.Object.Instantiate(template, keys, false);
             var sz = (RectTransform)source.transform;
             var nameText = source.functionText;
             var streamText = source.keyText;
@@ -179,7 +179,7 @@ internal sealed partial class NativePanel {
         private void Check(string name, ConfigEntry<bool> setting, float top, string help = null) {
             var source = game.buildMenu?.uxFacilityCheck;
             if (source is null) throw new InvalidOperationException("Missing native checkbox prefab.");
-            var check = UnityEngine.Object.Instantiate(source, (Transform)options, false);
+            var check = UnityEngine.Object.Instantiate(source, options, false);
             var rect = (RectTransform)check.transform;
             var outline = check.GetComponent<Image>();
             var mark = rect.Find("checked")?.GetComponent<Image>();
@@ -252,7 +252,7 @@ internal sealed partial class NativePanel {
             // The help icon is optional. Without the native prefab only a warning is logged and
             // the checkbox still works.
             if (tip == null) { AutoMinerPlugin.Warn("Missing native sandbox help icon; buried-vein settings remain available."); return; }
-            var button = UnityEngine.Object.Instantiate(tip, (Transform)options, false);
+            var button = UnityEngine.Object.Instantiate(tip, options, false);
             button.name = "restore-buried-help";
             var rect = (RectTransform)button.transform;
             var size = rect.sizeDelta;
@@ -279,7 +279,7 @@ internal sealed partial class NativePanel {
                 282, 18);
             var prefab = UIRoot.instance?.optionWindow?.audioVolumeComp;
             if (prefab is null) throw new InvalidOperationException("Missing native slider prefab.");
-            var slider = UnityEngine.Object.Instantiate(prefab, (Transform)options, false);
+            var slider = UnityEngine.Object.Instantiate(prefab, options, false);
             slider.onValueChanged = new();
             slider.navigation = new() { mode = Navigation.Mode.None };
             slider.wholeNumbers = true;
