@@ -739,7 +739,7 @@ internal sealed partial class NativePanel : IDisposable {
                 var sprite = vein?.iconSprite ?? item?.iconSprite;
                 float x = grid.IconX(seat), y = grid.IconY(seat);
                 Image image = null;
-                var button = sprite != (null)
+                var button = sprite != null
                     ? Icon(filters, sprite, label, x, y, () => toggle(type), out image)
                     : ButtonAt(filters, label[..Math.Min(2, label.Length)], x, y,
                         IconSize, IconSize, () => toggle(type));
@@ -1181,7 +1181,7 @@ internal sealed partial class NativePanel : IDisposable {
             tile.Navigate = DepositNavigateButton(root, navigateX, 1f,
                 () => {
                     // Navigation needs an open window, a bound detail row and a known planet.
-                    if (active && tile.Bound && !tile.Item.IsSummary && listPlanet != (null))
+                    if (active && tile.Bound && !tile.Item.IsSummary && listPlanet != null)
                         rowNavigate?.Invoke(listPlanet, tile.Item.Row);
                 });
             return tile;
