@@ -1029,8 +1029,8 @@ internal sealed partial class NativePanel : IDisposable {
             rect.SetParent(parent, false);
             Destroy(staging.gameObject);
             Place(rect, x, y, w, h);
-            foreach (var locator in button.GetComponentsInChildren<Localizer>(true))
-                DestroyImmediate(locator);
+            foreach (var localizer in button.GetComponentsInChildren<Localizer>(true))
+                DestroyImmediate(localizer);
             button.eventReceiver = null;
             button.tips.tipTitle = button.tips.tipText = "";
             button.highlighted = false;

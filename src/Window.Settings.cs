@@ -81,9 +81,9 @@ internal sealed partial class NativePanel {
             var template = UIRoot.instance?.optionWindow?.entryPrefab;
             if (template is null) throw new InvalidOperationException("Missing native shortcut prefab.");
             var source = UnityEngine.Object.Instantiate(template, keys, false);
-            var sz = (RectTransform)source.transform;
+            var entryRect = (RectTransform)source.transform;
             var nameText = source.functionText;
-            var streamText = source.keyText;
+            var keyText = source.keyText;
             var input = source.setTheKeyInput;
             UIButton bind = source.inputUIButton, resetButton = source.setDefaultUIButton;
             var none = source.setNoneKeyUIButton;
@@ -92,19 +92,19 @@ internal sealed partial class NativePanel {
             // The layout below needs the bind button inside a holder that is a direct child of the
             // entry, with the reset button as a sibling of that holder. Any other shape is
             // rejected.
-            if (nameText == null || streamText == null || input == null || bind == null
+            if (nameText == null || keyText == null || input == null || bind == null
                 || resetButton == null || waiting == null || !(bind.transform.parent is RectTransform offsetHolder)
-                || offsetHolder.parent != sz || resetButton.transform.parent != sz) {
+                || offsetHolder.parent != entryRect || resetButton.transform.parent != entryRect) {
                 throw new InvalidOperationException("Unexpected native shortcut hierarchy.");
             }
             var conflict = source.conflictText;
             // References are taken before the native entry component is destroyed. Its children
             // stay and are reused.
             DestroyImmediate(source);
-            foreach (var localizer in sz.GetComponentsInChildren<Localizer>(true))
+            foreach (var localizer in entryRect.GetComponentsInChildren<Localizer>(true))
                 DestroyImmediate(localizer);
-            sz.name = "shortcut-entry";
-            Place(sz, 0, top, 282, 62);
+            entryRect.name = "shortcut-entry";
+            Place(entryRect, 0, top, 282, 62);
             if (none != null) none.gameObject.SetActive(false);
             if (modeToggle != null) modeToggle.gameObject.SetActive(false);
             if (conflict != null) conflict.gameObject.SetActive(false);
@@ -115,8 +115,8 @@ internal sealed partial class NativePanel {
             if (input.textComponent != null) input.textComponent.gameObject.SetActive(false);
             Place(offsetHolder, 20, 26, 120, 30);
             Place((RectTransform)resetButton.transform, 160, 26, 80, 30);
-            streamText.gameObject.SetActive(false);
-            if (nameText.transform != sz)
+            keyText.gameObject.SetActive(false);
+            if (nameText.transform != entryRect)
                 Place(nameText.rectTransform, 0, 0, 282, 22);
             StyleText(nameText, name, TextAnchor.UpperLeft, 17);
             var reset = resetButton.GetComponentInChildren<Text>(true);
@@ -158,7 +158,7 @@ internal sealed partial class NativePanel {
             offsetHolder.gameObject.SetActive(true);
             bind.gameObject.SetActive(true);
             resetButton.gameObject.SetActive(true);
-            sz.gameObject.SetActive(true);
+            entryRect.gameObject.SetActive(true);
             configSync.Add(editable => {
                 canEdit = editable;
                 hit.raycastTarget = editable;
@@ -262,8 +262,8 @@ internal sealed partial class NativePanel {
             button.eventReceiver = null; button.highlighted = false;
             button.tips.topLevel = true;
             button.tips.tipTitle = title; button.tips.tipText = content;
-            foreach (var locator in button.GetComponentsInChildren<Localizer>(true))
-                DestroyImmediate(locator);
+            foreach (var localizer in button.GetComponentsInChildren<Localizer>(true))
+                DestroyImmediate(localizer);
             button.Init();
             if (button.button != null) {
                 button.button.onClick = new();
