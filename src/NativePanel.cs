@@ -257,7 +257,7 @@ internal sealed partial class NativePanel : IDisposable {
         private Action<PlanetData, DepositRow> rowNavigate;
         private Func<PlanetData, EVeinType, int, bool> rowActive;
         private float width, inner;
-        private Action<EVeinType> Toggle;
+        private Action<EVeinType> oreToggle;
         private sealed class GasTile {
             internal RectTransform Root;
             internal Image Icon;
@@ -554,9 +554,9 @@ internal sealed partial class NativePanel : IDisposable {
             root = (RectTransform)transform;
             frame = root.Find("panel-bg") as RectTransform
                 ?? throw new InvalidOperationException("Missing native panel-bg.");
-            var x = frame.Find("close-btn")?.GetComponentInChildren<Button>(true)
+            var cross = frame.Find("close-btn")?.GetComponentInChildren<Button>(true)
                 ?? frame.GetComponentInChildren<Button>(true);
-            if (x is null) throw new InvalidOperationException("Missing native close button.");
+            if (cross is null) throw new InvalidOperationException("Missing native close button.");
             var drag = GetComponent<UIWindowDrag>();
             if (drag is null || drag.dragTrigger is null || drag.screenRect is null
                 || !drag.dragTrigger.transform.IsChildOf(frame))
@@ -600,12 +600,12 @@ internal sealed partial class NativePanel : IDisposable {
                     width, 34, gear != null || togglePin != null));
             Place(title.rectTransform, 34, 19, titleWidth, IconSize);
             float titleButtonX = 34 + titleWidth + 8;
-            if (x.TryGetComponent<UIButton>(out var closeButton))
+            if (cross.TryGetComponent<UIButton>(out var closeButton))
                 closeButton.eventReceiver = null;  // 不触发父面板整体淡出。
             // The close button's existing listeners are replaced with close, filtered by focus and
             // message boxes.
-            ResetClick(x, close);
-            x.gameObject.SetActive(true);
+            ResetClick(cross, close);
+            cross.gameObject.SetActive(true);
             if (gear != null) {
                 // The gear sprite comes from the option window toolbar. Without it a text button
                 // is used, and the next button moves by that button's width plus a gap (33 or 81).
@@ -618,10 +618,10 @@ internal sealed partial class NativePanel : IDisposable {
                         gear, pointerOnly: false);
                     var image = button.GetComponent<Image>();
                     image.sprite = gearSprite; image.preserveAspect = true;
-                    var yellow = Transition(image, new(1, 1, 1, .17f), Color.clear);
-                    yellow.mouseoverColor = new(1, 1, 1, .67f);
-                    yellow.pressedColor = new(1, 1, 1, .5f);
-                    button.transitions = new[] { yellow };
+                    var transition = Transition(image, new(1, 1, 1, .17f), Color.clear);
+                    transition.mouseoverColor = new(1, 1, 1, .67f);
+                    transition.pressedColor = new(1, 1, 1, .5f);
+                    button.transitions = new[] { transition };
                     button.tips.tipTitle = caption;
                     button.RefreshTransitionsImmediately();
                 } else ButtonAt(frame, caption, titleButtonX, 20.5f, 78, 25, gear);
@@ -632,10 +632,10 @@ internal sealed partial class NativePanel : IDisposable {
             if (togglePin is not null) {
                 pin = BaseButton(frame, null, titleButtonX, 21, Left, Left, togglePin);
                 pin.GetComponent<Image>().color = Color.clear;
-                var yellow = Box(pin.transform as RectTransform, "thumbtack", 1.5f, 1.5f, 21, 21)
+                var thumbtack = Box(pin.transform as RectTransform, "thumbtack", 1.5f, 1.5f, 21, 21)
                     .gameObject.AddComponent<PushpinGraphic>();
-                yellow.raycastTarget = false;
-                pin.transitions = new[] { Transition(yellow, new(1, 1, 1, .53f), new(1, .78f, .38f, 1)) };
+                thumbtack.raycastTarget = false;
+                pin.transitions = new[] { Transition(thumbtack, new(1, 1, 1, .53f), new(1, .78f, .38f, 1)) };
                 pin.RefreshTransitionsImmediately();
                 pin.tips.corner = 3; pin.tips.delay = .35f;
                 pin.tips.tipTitle = L("置顶", "Pin window");
@@ -703,7 +703,7 @@ internal sealed partial class NativePanel : IDisposable {
             // grid in RebuildFilters.
             filters = Box(body, "resource-toolbar", 0, 70, inner, 30);
             all = ButtonAt(filters, "ALL", 0, 0, 44.8f, IconSize,
-                () => Toggle?.Invoke(0));
+                () => oreToggle?.Invoke(0));
             selection = Label(body, "", 13, Hint, 0, 0, inner, 19);
             BuildDepositList();
             // mode, status and cancel start at y 0. ApplyDepositLayout moves them below the list.
@@ -725,7 +725,7 @@ internal sealed partial class NativePanel : IDisposable {
         /// </summary>
         private int selectedEquipment = -1;
         internal void RebuildFilters(IReadOnlyList<EVeinType> types, Action<EVeinType> toggle) {
-            Toggle = toggle;
+            oreToggle = toggle;
             // Old buttons are hidden first because Destroy is deferred to the end of the frame.
             foreach (var item in ore) { item.Button.gameObject.SetActive(false); Destroy(item.Button.gameObject); }
             ore.Clear();
