@@ -82,7 +82,7 @@ internal sealed partial class NativePanel : IDisposable {
     }
     internal void Refresh(UIGame ui, PlanetData planet, bool toggleRequested, bool ready,
         bool busy, bool replace, string progress, bool solids, bool oil, bool collectors,
-        DepositRow[] rows, CollectorCensus collection, int maxRows, bool singleBusy, bool denseBusy) {
+        DepositRow[] rows, CollectorCensus census, int maxRows, bool singleBusy, bool denseBusy) {
         // A change of GameMain.data drops the windows, the intent and the session, so state from
         // an earlier game never carries over.
         if (session is not null && session != GameMain.data) Dispose();
@@ -116,7 +116,7 @@ internal sealed partial class NativePanel : IDisposable {
                     ToggleOre);
             }
             bool isGas = planet != null && planet.type == EPlanetType.Gas;
-            main.PrepareResources(planet, isGas, collection, maxRows);
+            main.PrepareResources(planet, isGas, census, maxRows);
             main.UpdateMain(planet?.displayName ?? L("无已加载的本地星球", "No loaded local planet"),
                 hasLocalPlanet, ready, busy, replace, progress,
                 hasLocalPlanet & solids, hasLocalPlanet & oil, isGas, collectors,
