@@ -481,27 +481,27 @@ internal struct PanelIntent
     internal sealed class ShortcutRecorder
     {
         private readonly GameObject focus;
-        private readonly BepInEx.Configuration.ConfigEntry<KeyboardShortcut>[] entries;
-        private BepInEx.Configuration.ConfigEntry<KeyboardShortcut> recording;
+        private readonly ConfigEntry<KeyboardShortcut>[] entries;
+        private ConfigEntry<KeyboardShortcut> recording;
         private KeyboardShortcut? next;
         private int started;
         internal bool Active { get { return recording != null; } }
         internal string Message { get; private set; }
         internal string Display { get { return next.HasValue ? AutoMinerPlugin.FormatKey(next.Value) : L("按新快捷键…", "Press a shortcut…"); } }
-        internal bool IsRecording(BepInEx.Configuration.ConfigEntry<KeyboardShortcut> entry) { return recording == entry; }
-        internal ShortcutRecorder(GameObject focus, params BepInEx.Configuration.ConfigEntry<KeyboardShortcut>[] entries)
+        internal bool IsRecording(ConfigEntry<KeyboardShortcut> entry) { return recording == entry; }
+        internal ShortcutRecorder(GameObject focus, params ConfigEntry<KeyboardShortcut>[] entries)
         { this.focus = focus; this.entries = entries; }
         /// <summary>
         /// Any recording in progress is dropped first. Recording selects the focus object, and Poll
         /// cancels if the selection moves elsewhere.
         /// </summary>
-        internal void Begin(BepInEx.Configuration.ConfigEntry<KeyboardShortcut> entry) { Cancel(); EventSystem events = EventSystem.current; if (events == null) { Message = L("无法录入：游戏输入未就绪。", "Cannot record: game input is not ready."); return; } recording = entry; started = Time.frameCount; events.SetSelectedGameObject(focus); }
+        internal void Begin(ConfigEntry<KeyboardShortcut> entry) { Cancel(); EventSystem events = EventSystem.current; if (events == null) { Message = L("无法录入：游戏输入未就绪。", "Cannot record: game input is not ready."); return; } recording = entry; started = Time.frameCount; events.SetSelectedGameObject(focus); }
         /// <summary>
         /// Focus is cleared only if the recorder still holds it, leaving another control's
         /// selection alone.
         /// </summary>
         internal void Cancel() { recording = null; next = null; Message = null; EventSystem events = EventSystem.current; if (events != null && events.currentSelectedGameObject == focus) { events.SetSelectedGameObject(null); } }
-        internal void Set(BepInEx.Configuration.ConfigEntry<KeyboardShortcut> entry, KeyboardShortcut shortcut) { Cancel(); TryApply(entry, shortcut); }
+        internal void Set(ConfigEntry<KeyboardShortcut> entry, KeyboardShortcut shortcut) { Cancel(); TryApply(entry, shortcut); }
         internal bool Poll(bool allowed)
         {
             if (!Active) { return false; }
@@ -538,9 +538,9 @@ internal struct PanelIntent
             if (key != KeyCode.None) { next = ShortcutInput.FromPress(key, ShortcutInput.IsHeld); Message = null; }
             return true;
         }
-        private bool TryApply(BepInEx.Configuration.ConfigEntry<KeyboardShortcut> entry, KeyboardShortcut chord)
+        private bool TryApply(ConfigEntry<KeyboardShortcut> entry, KeyboardShortcut chord)
         {
-            foreach (BepInEx.Configuration.ConfigEntry<KeyboardShortcut> existing in entries)
+            foreach (ConfigEntry<KeyboardShortcut> existing in entries)
             {
                 // Only other entries are checked, so rebinding an action to its own current chord
                 // succeeds.
